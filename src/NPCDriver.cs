@@ -294,7 +294,7 @@ namespace PelbeTo
             if (danceAge >= DanceDuration) return;
 
             float t = (float)danceAge;
-            float applied = Mathf.SmoothStep(0, 1, Mathf.Clamp01(Mathf.Min(t, DanceDuration - t) / .45f)) * WaveClearance(elapsed);
+            float applied = Mathf.SmoothStep(0, 1, Mathf.Clamp01(Mathf.Min(t, (float)DanceDuration - t) / .45f)) * WaveClearance(elapsed);
             if (applied <= 0) return;
             int cycle = (int)Math.Floor((elapsed - DanceStart) / DanceInterval);
             int kind = danceOrder[cycle % danceOrder.Length];

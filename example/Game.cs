@@ -1,0 +1,147 @@
+// The host game's part: its folders, boot, the levels it builds, its frame loop and the player's actions.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Text;
+using BepInEx;
+using Photon.Pun;
+using TMPro;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace HostGame
+{
+    public sealed class Game
+    {
+        static readonly CultureInfo CI = CultureInfo.InvariantCulture;
+        public string Root { get; }
+        public RunManager Run { get; private set; }
+        public Level ShopLevel { get; private set; }
+        public Level NormalLevel { get; private set; }
+        public GameObject Player { get; private set; }
+        public Camera Camera { get; private set; }
+        public BaseUnityPlugin Plugin => Chainloader.Plugins.Count > 0 ? Chainloader.Plugins[0] : null;
+
+        /// <summary>A game installed in the given folder: BepInEx/ (plugins, config) and the save data under it.</summary>
+        public Game(string root)
+        {
+            Root = Path.GetFullPath(root);
+            Paths.GameRootPath = Root;
+            Application.persistentDataPath = Path.Combine(Root, "save-data");
+        }
+
+        /// <summary>Starts the game: a fresh engine and network client, the run manager, the UI font, then BepInEx's plugins.</summary>
+        public void Boot()
+        {
+            EngineLoop.Reset(); PhotonNetwork.Reset();
+            UnityEngine.InputSystem.Keyboard.current = new UnityEngine.InputSystem.Keyboard();
+            ShopLevel = ScriptableObject.CreateInstance<Level>(); ShopLevel.name = "Level - Shop";
+            NormalLevel = ScriptableObject.CreateInstance<Level>(); NormalLevel.name = "Level - Manor";
+            var font = ScriptableObject.CreateInstance<TMP_FontAsset>(); font.name = "Teko-VariableFont_wght SDF 1";
+            var run = new GameObject("Run Manager"); UnityEngine.Object.DontDestroyOnLoad(run);
+            Run = run.AddComponent<RunManager>(); Run.levelShop = ShopLevel;
+            Chainloader.Start();
+        }
+
+        public void Wait(float seconds) => EngineLoop.Run(seconds);
+
+        GameObject Box(string name, Vector3 position, Vector3 size, Transform parent = null)
+        {
+            var go = new GameObject(name); if (parent) go.transform.SetParent(parent, false);
+            go.transform.localPosition = position;
+            var box = go.AddComponent<BoxCollider>(); box.size = size; box.center = new Vector3(0, size.y / 2, 0);
+            return go;
+        }
+
+        void SpawnPlayer(Vector3 at, float yaw)
+        {
+            Player = new GameObject("Player"); Player.transform.position = at; Player.transform.rotation = Quaternion.Euler(0, yaw, 0);
+            var eyes = new GameObject("Main Camera") { tag = "MainCamera" };
+            eyes.transform.SetParent(Player.transform, false); eyes.transform.localPosition = new Vector3(0, 1.6f, 0);
+            Camera = eyes.AddComponent<Camera>(); eyes.AddComponent<AudioListener>();
+        }
+
+        /// <summary>The run moves on to the shop: a new visit, with floor, counter, extraction point, radio and the player.</summary>
+        public void Shop(Vector3? blocker = null)
+        {
+            SceneManager.LoadScene("Level - Shop");
+            Run.levelsCompleted++; Run.levelCurrent = ShopLevel;
+            Box("Shop Floor", new Vector3(0, -0.2f, 0), new Vector3(24, 0.2f, 24));
+            GameObject counter = Box("Shop Counter", Vector3.zero, new Vector3(3, 1, 1));
+            var point = new GameObject("Shop Extraction Point"); point.transform.SetParent(counter.transform, false);
+            point.transform.localPosition = new Vector3(0, 1, 0);
+            var extraction = point.AddComponent<ExtractionPoint>(); extraction.isShop = true;
+            new GameObject("Shop Manager").AddComponent<ShopManager>().extractionPoint = point.transform;
+            var radio = new GameObject("Shop Radio"); radio.transform.SetParent(counter.transform, false);
+            radio.transform.localPosition = new Vector3(1, 1, 0); radio.AddComponent<ShopRadio>();
+            if (blocker.HasValue) Box("Shop Crate", blocker.Value, new Vector3(1.2f, 1.5f, 1.2f));
+            SpawnPlayer(new Vector3(1.5f, 0, 4), 180);
+        }
+
+        /// <summary>The run moves on to a normal level, leaving the shop.</summary>
+        public void Level()
+        {
+            SceneManager.LoadScene("Level - Manor");
+            Run.levelCurrent = NormalLevel;
+            Box("Level Floor", new Vector3(0, -0.2f, 0), new Vector3(60, 0.2f, 60));
+            SpawnPlayer(Vector3.zero, 0);
+        }
+
+        /// <summary>The game quits: every object is destroyed.</summary>
+        public void Quit() => EngineLoop.Quit();
+
+        /// <summary>What the screen and speakers show now, as text.</summary>
+        public string Show()
+        {
+            var text = new StringBuilder();
+            text.Append("== frame at " + Time.unscaledTime.ToString("F2", CI) + " s, scene " + SceneManager.GetActiveScene().name + " ==\n");
+            foreach (Scene scene in new[] { SceneManager.GetActiveScene() })
+                foreach (GameObject root in scene.GetRootGameObjects()) Tree(root.transform, 0, text);
+            foreach (TMP_Text t in Resources.FindObjectsOfTypeAll<TMP_Text>())
+            {
+                if (!t.isActiveAndEnabled || !t.gameObject.scene.IsValid() || string.IsNullOrEmpty(t.text)) continue;
+                float alpha = t.color.a * (t.canvasRenderer ? t.canvasRenderer.GetInheritedAlpha() : 1);
+                if (alpha < 0.005f || t.VisibleCount == 0) continue;
+                text.Append("text \"" + t.text.Substring(0, t.VisibleCount) + "\" alpha " + alpha.ToString("F2", CI));
+                if (t is TextMeshProUGUI) { var c = new Vector3[4]; t.rectTransform.GetWorldCorners(c); text.Append(" screen " + Rect.MinMaxRect(c[0].x, c[0].y, c[2].x, c[2].y)); }
+                else text.Append(" at " + t.transform.position);
+                text.Append("\n");
+            }
+            foreach (Light l in Resources.FindObjectsOfTypeAll<Light>())
+                if (l.isActiveAndEnabled && l.intensity > 0 && l.gameObject.scene.IsValid()) text.Append("light " + l.name + " " + l.type + " intensity " + l.intensity.ToString("F2", CI) + " at " + l.transform.position + "\n");
+            foreach (AudioSource s in Resources.FindObjectsOfTypeAll<AudioSource>())
+                foreach (var sound in s.SoundingNow()) text.Append("sound " + sound.Key.name + " on " + s.name + " at " + sound.Value.ToString("F2", CI) + " s volume " + s.volume.ToString("F2", CI) + "\n");
+            foreach (ParticleSystem p in Resources.FindObjectsOfTypeAll<ParticleSystem>())
+                if (p.isPlaying) text.Append("particles " + p.name + " at " + p.transform.position + "\n");
+            text.Append("ambient intensity " + RenderSettings.ambientIntensity.ToString("F2", CI) + "\n");
+            EngineLoop.Output(text.ToString().TrimEnd('\n'));
+            return text.ToString();
+        }
+
+        static void Tree(Transform t, int depth, StringBuilder into)
+        {
+            if (!t.gameObject.activeInHierarchy) return;
+            into.Append(new string(' ', depth * 2) + t.name + " " + t.position + " rot " + t.eulerAngles + "\n");
+            foreach (Transform child in t) Tree(child, depth + 1, into);
+        }
+
+        /// <summary>Runs the actions a player takes, in order, then quits.</summary>
+        public void Play(IList<string> actions)
+        {
+            for (int i = 0; i < actions.Count; i++)
+            {
+                string a = actions[i];
+                switch (a)
+                {
+                    case "wait": Wait(float.Parse(actions[++i], CI)); break;
+                    case "show": Show(); break;
+                    case "shop": Shop(); break;
+                    case "level": Level(); break;
+                    default: throw new ArgumentException("Unknown action: " + a);
+                }
+            }
+            Quit();
+        }
+    }
+}

@@ -1,0 +1,37 @@
+// BepInEx's loading step as the host does it: every plugin DLL in BepInEx/plugins is loaded, and each type marked
+// [BepInPlugin] is added to the manager GameObject that survives scene loads.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Runtime.Loader;
+using BepInEx;
+using UnityEngine;
+
+namespace HostGame
+{
+    public static class Chainloader
+    {
+        public static GameObject Manager { get; private set; }
+        public static List<BaseUnityPlugin> Plugins { get; } = new List<BaseUnityPlugin>();
+        public static void Start()
+        {
+            Plugins.Clear();
+            Manager = new GameObject("BepInEx_Manager"); UnityEngine.Object.DontDestroyOnLoad(Manager);
+            string folder = Paths.PluginPath;
+            if (!Directory.Exists(folder)) return;
+            foreach (string dll in Directory.GetFiles(folder, "*.dll"))
+            {
+                // Each game session gets its own load context, as a fresh game process would.
+                Assembly assembly = new AssemblyLoadContext(Path.GetFileName(dll) + " " + Guid.NewGuid()).LoadFromAssemblyPath(Path.GetFullPath(dll));
+                foreach (Type type in assembly.GetTypes())
+                    if (typeof(BaseUnityPlugin).IsAssignableFrom(type) && type.GetCustomAttribute<BepInPlugin>() != null)
+                    {
+                        BepInPlugin meta = type.GetCustomAttribute<BepInPlugin>();
+                        BepInEx.Logging.Logger.Write("[Info   :   BepInEx] Loading [" + meta.Name + " " + meta.Version + "]");
+                        Plugins.Add((BaseUnityPlugin)Manager.AddComponent(type));
+                    }
+            }
+        }
+    }
+}
