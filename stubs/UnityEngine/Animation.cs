@@ -75,8 +75,8 @@ namespace UnityEngine.Animations
     }
     public struct AnimationPlayableOutput
     {
-        GraphData graph; public Animator Target; internal PlayableNode Source;
-        public static AnimationPlayableOutput Create(PlayableGraph graph, string name, Animator target) { var o = new AnimationPlayableOutput { graph = graph.data, Target = target }; graph.data.Outputs.Add(o); return o; }
+        public Animator Target; internal PlayableNode Source;
+        public static AnimationPlayableOutput Create(PlayableGraph graph, string name, Animator target) { var o = new AnimationPlayableOutput { Target = target }; graph.data.Outputs.Add(o); return o; }
         public void SetSourcePlayable<V>(V playable) where V : struct, IPlayable { Source = playable.Node; }
     }
 }
