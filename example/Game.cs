@@ -46,7 +46,7 @@ namespace HostGame
 
         public void Wait(float seconds) => EngineLoop.Run(seconds);
 
-        GameObject Box(string name, Vector3 position, Vector3 size, Transform parent = null)
+        public GameObject Box(string name, Vector3 position, Vector3 size, Transform parent = null)
         {
             var go = new GameObject(name); if (parent) go.transform.SetParent(parent, false);
             go.transform.localPosition = position;
@@ -63,7 +63,7 @@ namespace HostGame
         }
 
         /// <summary>The run moves on to the shop: a new visit, with floor, counter, extraction point, radio and the player.</summary>
-        public void Shop(Vector3? blocker = null)
+        public void Shop()
         {
             SceneManager.LoadScene("Level - Shop");
             Run.levelsCompleted++; Run.levelCurrent = ShopLevel;
@@ -75,7 +75,6 @@ namespace HostGame
             new GameObject("Shop Manager").AddComponent<ShopManager>().extractionPoint = point.transform;
             var radio = new GameObject("Shop Radio"); radio.transform.SetParent(counter.transform, false);
             radio.transform.localPosition = new Vector3(1, 1, 0); radio.AddComponent<ShopRadio>();
-            if (blocker.HasValue) Box("Shop Crate", blocker.Value, new Vector3(1.2f, 1.5f, 1.2f));
             SpawnPlayer(new Vector3(1.5f, 0, 4), 180);
         }
 
@@ -86,6 +85,12 @@ namespace HostGame
             Run.levelCurrent = NormalLevel;
             Box("Level Floor", new Vector3(0, -0.2f, 0), new Vector3(60, 0.2f, 60));
             SpawnPlayer(Vector3.zero, 0);
+        }
+
+        /// <summary>The game is hosted in a Photon room: this player is the master client, two other players are in it.</summary>
+        public void Room()
+        {
+            PhotonNetwork.CreateRoom("host game"); PhotonNetwork.CurrentRoom.AddPlayer(2); PhotonNetwork.CurrentRoom.AddPlayer(3);
         }
 
         /// <summary>The game quits: every object is destroyed.</summary>
@@ -138,6 +143,7 @@ namespace HostGame
                     case "show": Show(); break;
                     case "shop": Shop(); break;
                     case "level": Level(); break;
+                    case "room": Room(); break;
                     default: throw new ArgumentException("Unknown action: " + a);
                 }
             }

@@ -26,6 +26,8 @@ namespace Fenrolio.Tests
             if (boot) Game.Boot();
         }
         public MonoBehaviour Plugin => Game.Plugin;
+        /// <summary>Methods that still carry a patch of any owner.</summary>
+        public static MethodBase[] Patched() => HarmonyLib.Harmony.GetAllPatchedMethods().Where(m => HarmonyLib.Harmony.GetPatchInfo(m).Owners.Count > 0).ToArray();
         public bool Logged(string part) => Log.Any(l => l.Contains(part));
         public int Count(string part) => Log.Count(l => l.Contains(part));
         public object Field(string name) => Plugin.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).GetValue(Plugin);

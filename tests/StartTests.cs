@@ -35,7 +35,7 @@ namespace Fenrolio.Tests
             {
                 Assert.True(s.Logged("Cannot load fenrolioassets."));
                 Assert.False(s.Plugin.enabled);
-                Assert.Empty(Harmony.GetAllPatchedMethods());
+                Assert.Empty(Session.Patched());
                 Assert.False(Photon.Pun.PhotonNetwork.IsCallbackTarget(s.Plugin));
                 s.Game.Shop(); s.Game.Wait(4);
                 Assert.Null(s.Npc);
