@@ -93,6 +93,13 @@ namespace HostGame
             PhotonNetwork.CreateRoom("host game"); PhotonNetwork.CurrentRoom.AddPlayer(2); PhotonNetwork.CurrentRoom.AddPlayer(3);
         }
 
+        /// <summary>The player turns the camera to Fenrolio's head.</summary>
+        public void Look()
+        {
+            foreach (Transform t in UnityEngine.Object.FindObjectsOfType<Transform>())
+                if (t.name == "Fenrolio" && !t.parent) Camera.transform.rotation = Quaternion.LookRotation(t.position + Vector3.up * 1.28f * t.localScale.y - Camera.transform.position);
+        }
+
         /// <summary>The game quits: every object is destroyed.</summary>
         public void Quit() => EngineLoop.Quit();
 
@@ -144,6 +151,8 @@ namespace HostGame
                     case "shop": Shop(); break;
                     case "level": Level(); break;
                     case "room": Room(); break;
+                    case "look": Look(); break;
+                    case "turn": Camera.transform.rotation = Quaternion.Euler(0, Camera.transform.eulerAngles.y + 180, 0); break;
                     default: throw new ArgumentException("Unknown action: " + a);
                 }
             }

@@ -14,6 +14,9 @@ namespace HostGame
     {
         public static GameObject Manager { get; private set; }
         public static List<BaseUnityPlugin> Plugins { get; } = new List<BaseUnityPlugin>();
+        // A plugin assembly is loaded once per process, as in a game process; later boots reuse it.
+        static readonly AssemblyLoadContext Context = new AssemblyLoadContext("BepInEx plugins");
+        static readonly Dictionary<string, Assembly> Loaded = new Dictionary<string, Assembly>();
         public static void Start()
         {
             Plugins.Clear();
@@ -22,8 +25,8 @@ namespace HostGame
             if (!Directory.Exists(folder)) return;
             foreach (string dll in Directory.GetFiles(folder, "*.dll"))
             {
-                // Each game session gets its own load context, as a fresh game process would.
-                Assembly assembly = new AssemblyLoadContext(Path.GetFileName(dll) + " " + Guid.NewGuid()).LoadFromAssemblyPath(Path.GetFullPath(dll));
+                string path = Path.GetFullPath(dll);
+                if (!Loaded.TryGetValue(path, out Assembly assembly)) Loaded[path] = assembly = Context.LoadFromAssemblyPath(path);
                 foreach (Type type in assembly.GetTypes())
                     if (typeof(BaseUnityPlugin).IsAssignableFrom(type) && type.GetCustomAttribute<BepInPlugin>() != null)
                     {

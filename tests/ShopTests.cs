@@ -2,7 +2,7 @@ using System.IO;
 using System.Linq;
 using ExitGames.Client.Photon;
 using HarmonyLib;
-using PelbeTo;
+using System;
 using Photon.Pun;
 using UnityEngine;
 using Xunit;
@@ -11,7 +11,17 @@ namespace Fenrolio.Tests
 {
     public class ShopTests
     {
-        static void Config(string root, string text) { string dir = Path.Combine(root, "BepInEx", "config"); Directory.CreateDirectory(dir); File.WriteAllText(Path.Combine(dir, "solralio.fenrolio.cfg"), text); }
+        static void Config(string root, string text) => Session.Config(root, text);
+        static bool Parse(Session s, string raw, out object state)
+        { var args = new object[] { raw, null }; bool ok = (bool)s.PluginType("State").GetMethod("Parse").Invoke(null, args); state = args[1]; return ok; }
+        static string Encode(object state) => (string)state.GetType().GetMethod("Encode").Invoke(state, null);
+        static object NewState(Session s, int visit, Vector3 position, float yaw, float scale, double epoch, float interval, bool wave)
+        {
+            object st = Activator.CreateInstance(s.PluginType("State"));
+            foreach (var (name, value) in new (string, object)[] { ("Visit", visit), ("Position", position), ("Yaw", yaw), ("Scale", scale), ("Epoch", epoch), ("Interval", interval), ("Wave", wave) })
+                st.GetType().GetField(name).SetValue(st, value);
+            return st;
+        }
 
         [Fact]
         public void ShopVisitPlacesFenrolioBesideTheCounterUntilTheRunLeaves()
@@ -59,17 +69,16 @@ namespace Fenrolio.Tests
             using (var s = new Session())
             {
                 s.Game.Room(); s.Game.Shop(); s.Game.Wait(4);
-                State published;
-                Assert.True(State.Parse(PhotonNetwork.CurrentRoom.CustomProperties[s.Const("RoomKey")] as string, out published));
-                Assert.Equal(1, published.Visit);
-                Assert.Equal(s.Npc.transform.position, published.Position);
+                Assert.True(Parse(s, PhotonNetwork.CurrentRoom.CustomProperties[s.Const("RoomKey")] as string, out object published));
+                Assert.Equal(1, Session.Member(published, "Visit"));
+                Assert.Equal(s.Npc.transform.position, Session.Member(published, "Position"));
             }
             foreach (int visit in new[] { 1, 7 })
                 using (var s = new Session())
                 {
                     s.Game.Room(); PhotonNetwork.SetMasterClient(PhotonNetwork.CurrentRoom.Players[2]);
-                    var state = new State { Visit = visit, Position = new Vector3(1, 0, 3), Yaw = 90, Scale = 1.03f, Epoch = PhotonNetwork.Time, Interval = 60 };
-                    PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { [s.Const("RoomKey")] = state.Encode() });
+                    object state = NewState(s, visit, new Vector3(1, 0, 3), 90, 1.03f, PhotonNetwork.Time, 60, false);
+                    PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { [s.Const("RoomKey")] = Encode(state) });
                     s.Game.Shop(); s.Game.Wait(4);
                     if (visit == 1) { Assert.Equal(new Vector3(1, 0, 3), s.Npc.transform.position); Assert.True(s.Logged("(host=False)")); }
                     else Assert.Null(s.Npc);
@@ -94,17 +103,18 @@ namespace Fenrolio.Tests
         [Fact]
         public void StateRoundTripsAndParseRejectsEachBrokenRule()
         {
-            var s = new State { Visit = 3, Position = new Vector3(1.1f, -2.25f, 3.3333f), Yaw = 271.5f, Scale = 1.03f, Epoch = 4294966.123, Interval = 60, Wave = true };
-            Assert.True(State.Parse(s.Encode(), out State back));
-            Assert.Equal(s.Encode(), back.Encode());
-            Assert.True(back.Wave); Assert.False(back.Dance);
+            using var session = new Session();
+            object s = NewState(session, 3, new Vector3(1.1f, -2.25f, 3.3333f), 271.5f, 1.03f, 4294966.123, 60, true);
+            Assert.True(Parse(session, Encode(s), out object back));
+            Assert.Equal(Encode(s), Encode(back));
+            Assert.True((bool)Session.Member(back, "Wave")); Assert.False((bool)Session.Member(back, "Dance"));
             string ok = "3|1|2|3|90|1|100|60|1|1";
-            Assert.True(State.Parse(ok, out _));
+            Assert.True(Parse(session, ok, out _));
             foreach (string bad in new[] { "", "3|1|2|3|90|1|100|60|1", ok + "|1", "3|NaN|2|3|90|1|100|60|1|1", "3|1|2|3|Infinity|1|100|60|1|1",
                 "3|1|2|3|90|1|NaN|60|1|1", "3|1|2|3|90|0.49|100|60|1|1", "3|1|2|3|90|1.51|100|60|1|1", "3|1|2|3|90|1|100|9.9|1|1", "3|1|2|3|90|1|100|120.5|1|1", "x|1|2|3|90|1|100|60|1|1" })
-                Assert.False(State.Parse(bad, out _), bad);
-            Assert.True(State.Parse("3|1|2|3|90|0.5|100|120|yes|1", out State flags));
-            Assert.False(flags.Wave); Assert.True(flags.Dance);
+                Assert.False(Parse(session, bad, out _), bad);
+            Assert.True(Parse(session, "3|1|2|3|90|0.5|100|120|yes|1", out object flags));
+            Assert.False((bool)Session.Member(flags, "Wave")); Assert.True((bool)Session.Member(flags, "Dance"));
         }
     }
 }

@@ -14,14 +14,13 @@ namespace Fenrolio.Tests
             {
                 Assert.True(s.Logged("Fenrolio 0.5.22 ready; host placement and shared timeline enabled."));
                 Assert.True(s.Logged("Fenrolio: one-shot native shop extraction observer ready."));
-                cfg = Path.Combine(s.Root, "BepInEx", "config", "solralio.fenrolio.cfg");
+                cfg = Path.Combine(Session.Root, "BepInEx", "config", "solralio.fenrolio.cfg");
                 string text = File.ReadAllText(cfg);
                 foreach (string section in new[] { "[NPC]", "[Voice]", "[Guardian]", "[Gratitude]", "[Effects]" }) Assert.Contains(section, text);
                 s.Game.Quit();
-                File.WriteAllText(cfg, text.Replace("Wave Animation = true", "Wave Animation = false") + "\n[Voice]\nVoice Volume = 0.5\n");
-                using (var again = new Session(root => { Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root, "BepInEx", "config", "x"))); File.Copy(cfg, Path.Combine(root, "BepInEx", "config", "solralio.fenrolio.cfg")); }))
+                using (var again = new Session(root => Session.Config(root, text.Replace("Wave Animation = true", "Wave Animation = false") + "\n[Voice]\nVoice Volume = 0.5\n")))
                 {
-                    string after = File.ReadAllText(Path.Combine(again.Root, "BepInEx", "config", "solralio.fenrolio.cfg"));
+                    string after = File.ReadAllText(cfg);
                     Assert.DoesNotContain("Voice Volume", after);
                     Assert.Contains("Wave Animation = false", after);
                 }
