@@ -40,7 +40,7 @@ namespace HostGame
             NormalLevel = ScriptableObject.CreateInstance<Level>(); NormalLevel.name = "Level - Manor";
             var font = ScriptableObject.CreateInstance<TMP_FontAsset>(); font.name = "Teko-VariableFont_wght SDF 1";
             var run = new GameObject("Run Manager"); UnityEngine.Object.DontDestroyOnLoad(run);
-            Run = run.AddComponent<RunManager>(); Run.levelShop = ShopLevel;
+            Run = run.AddComponent<RunManager>(); Run.levelShop = ShopLevel; run.AddComponent<AssetManager>();
             Chainloader.Start();
         }
 
@@ -60,6 +60,65 @@ namespace HostGame
             var eyes = new GameObject("Main Camera") { tag = "MainCamera" };
             eyes.transform.SetParent(Player.transform, false); eyes.transform.localPosition = new Vector3(0, 1.6f, 0);
             Camera = eyes.AddComponent<Camera>(); eyes.AddComponent<AudioListener>();
+            Player.AddComponent<PlayerController>(); Player.AddComponent<PlayerAvatar>();
+            var gun = new GameObject("Gun"); gun.transform.SetParent(eyes.transform, false); gun.transform.localPosition = new Vector3(0.25f, -0.2f, 0.4f);
+            var muzzle = new GameObject("Muzzle"); muzzle.transform.SetParent(gun.transform, false); muzzle.transform.localPosition = new Vector3(0, 0, 0.3f);
+            gun.AddComponent<ItemGun>().gunMuzzle = muzzle.transform;
+        }
+
+        /// <summary>Fenrolio in the scene, if he is there.</summary>
+        public Transform Npc { get { foreach (Transform t in UnityEngine.Object.FindObjectsOfType<Transform>()) if (t.name == "Fenrolio" && !t.parent) return t; return null; } }
+        Vector3 Chest => Npc ? Npc.position + Vector3.up * 1.1f : Player.transform.position + Player.transform.forward * 3 + Vector3.up;
+
+        /// <summary>The player aims the gun at Fenrolio (or straight ahead) and fires.</summary>
+        public void Shoot(Vector3? target = null)
+        {
+            ItemGun gun = Player.GetComponentInChildren<ItemGun>();
+            gun.gunMuzzle.rotation = Quaternion.LookRotation((target ?? Chest) - gun.gunMuzzle.position);
+            gun.Shoot();
+        }
+
+        /// <summary>An explosion of the given size goes off at a point (beside Fenrolio by default).</summary>
+        public void Explode(Vector3? at = null, float size = 1f)
+        {
+            var blast = new GameObject("Explosion").AddComponent<ParticleScriptExplosion>();
+            blast.Spawn(at ?? Chest + Vector3.right * 1.2f, size, 50, 50);
+            UnityEngine.Object.Destroy(blast.gameObject, 1f);
+        }
+
+        /// <summary>Physics puts an impact effect on Fenrolio's body, on the side facing the player.</summary>
+        public void Impact()
+        {
+            Vector3 towards = Vector3.ProjectOnPlane(Player.transform.position - Npc.position, Vector3.up).normalized;
+            AssetManager.instance.PhysImpactEffect(Npc.position + Vector3.up * 1f + towards * 0.27f * Npc.localScale.x);
+        }
+
+        /// <summary>A grabbed object is thrown into Fenrolio: physics reports the contact to both bodies.</summary>
+        public void Throw(float speed = 4f)
+        {
+            Vector3 towards = Vector3.ProjectOnPlane(Player.transform.position - Npc.position, Vector3.up).normalized;
+            var item = new GameObject("Thrown Vase"); item.transform.position = Npc.position + Vector3.up * 1.2f + towards * 0.45f;
+            var body = item.AddComponent<Rigidbody>(); body.velocity = -towards * speed;
+            var box = item.AddComponent<BoxCollider>(); box.size = Vector3.one * 0.3f;
+            item.AddComponent<PhysGrabObject>(); item.AddComponent<PhysGrabObjectImpactDetector>();
+            CapsuleCollider solid = Npc.GetComponent<CapsuleCollider>();
+            Vector3 point = solid.ClosestPoint(item.transform.position);
+            item.SendMessage("OnCollisionEnter", new Collision(solid, new[] { new ContactPoint(point, towards, box, solid) }, body.velocity, body.velocity * 0.4f), SendMessageOptions.DontRequireReceiver);
+            Npc.gameObject.SendMessage("OnCollisionEnter", new Collision(box, new[] { new ContactPoint(point, -towards, solid, box) }, -body.velocity, -body.velocity * 0.4f), SendMessageOptions.DontRequireReceiver);
+            UnityEngine.Object.Destroy(item, 2f);
+        }
+
+        /// <summary>A melee weapon's hurt trigger swings through Fenrolio: physics reports the overlap to the colliders it enters.</summary>
+        public void Melee()
+        {
+            var weapon = new GameObject("Melee Weapon"); weapon.transform.position = Chest;
+            var melee = weapon.AddComponent<ItemMelee>();
+            var hurt = new GameObject("Hurt Collider"); hurt.transform.SetParent(weapon.transform, false);
+            melee.hurtCollider = hurt.AddComponent<HurtCollider>();
+            var trigger = hurt.AddComponent<BoxCollider>(); trigger.isTrigger = true; trigger.size = new Vector3(0.6f, 0.2f, 0.2f);
+            foreach (Collider c in Physics.OverlapSphere(trigger.bounds.center, 0.35f, Physics.AllLayers, QueryTriggerInteraction.Collide))
+                if (c != trigger) c.gameObject.SendMessage("OnTriggerEnter", trigger, SendMessageOptions.DontRequireReceiver);
+            UnityEngine.Object.Destroy(weapon, 0.5f);
         }
 
         /// <summary>The run moves on to the shop: a new visit, with floor, counter, extraction point, radio and the player.</summary>
@@ -152,6 +211,11 @@ namespace HostGame
                     case "level": Level(); break;
                     case "room": Room(); break;
                     case "look": Look(); break;
+                    case "shoot": Shoot(); break;
+                    case "explode": Explode(); break;
+                    case "impact": Impact(); break;
+                    case "throw": Throw(); break;
+                    case "melee": Melee(); break;
                     case "turn": Camera.transform.rotation = Quaternion.Euler(0, Camera.transform.eulerAngles.y + 180, 0); break;
                     default: throw new ArgumentException("Unknown action: " + a);
                 }
