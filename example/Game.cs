@@ -17,6 +17,7 @@ namespace HostGame
         static readonly CultureInfo CI = CultureInfo.InvariantCulture;
         public string Root { get; }
         public RunManager Run { get; private set; }
+        public StatsManager Stats { get; private set; }
         public Level ShopLevel { get; private set; }
         public Level NormalLevel { get; private set; }
         public GameObject Player { get; private set; }
@@ -41,6 +42,7 @@ namespace HostGame
             var font = ScriptableObject.CreateInstance<TMP_FontAsset>(); font.name = "Teko-VariableFont_wght SDF 1";
             var run = new GameObject("Run Manager"); UnityEngine.Object.DontDestroyOnLoad(run);
             Run = run.AddComponent<RunManager>(); Run.levelShop = ShopLevel; run.AddComponent<AssetManager>();
+            Stats = run.AddComponent<StatsManager>();
             Chainloader.Start();
         }
 
@@ -159,6 +161,20 @@ namespace HostGame
                 if (t.name == "Fenrolio" && !t.parent) Camera.transform.rotation = Quaternion.LookRotation(t.position + Vector3.up * 1.28f * t.localScale.y - Camera.transform.position);
         }
 
+        /// <summary>The player's shopping worth the given dollars goes through the shop's extraction point: clicked, then completed.</summary>
+        public ExtractionPoint Checkout(int dollars, bool thief = false)
+        {
+            ExtractionPoint point = ShopManager.instance.extractionPoint.GetComponent<ExtractionPoint>();
+            if (dollars >= 1000)
+            {
+                var item = new GameObject("Bought Item").AddComponent<ItemAttributes>(); item.value = dollars / 1000;
+                ShopManager.instance.shoppingList.Add(item);
+            }
+            point.haulCurrent = dollars; point.isThief = thief;
+            point.OnShopClick(); Wait(point.extractionSeconds + 0.02f); point.isThief = false;
+            return point;
+        }
+
         /// <summary>The game quits: every object is destroyed.</summary>
         public void Quit() => EngineLoop.Quit();
 
@@ -197,7 +213,7 @@ namespace HostGame
             foreach (Transform child in t) Tree(child, depth + 1, into);
         }
 
-        /// <summary>Runs the actions a player takes, in order, then quits.</summary>
+        /// <summary>Runs the actions a player takes, in order.</summary>
         public void Play(IList<string> actions)
         {
             for (int i = 0; i < actions.Count; i++)
@@ -216,11 +232,16 @@ namespace HostGame
                     case "impact": Impact(); break;
                     case "throw": Throw(); break;
                     case "melee": Melee(); break;
+                    case "newgame": Stats.RunStartStats(); Stats.SaveFileCreate(); break;
+                    case "save": Stats.SaveFileSave(); break;
+                    case "load": Stats.LoadGame(actions[++i]); break;
+                    case "newrun": Stats.RunStartStats(); break;
+                    case "checkout": Checkout(int.Parse(actions[++i], CI)); break;
+                    case "thief": Checkout(int.Parse(actions[++i], CI), true); break;
                     case "turn": Camera.transform.rotation = Quaternion.Euler(0, Camera.transform.eulerAngles.y + 180, 0); break;
                     default: throw new ArgumentException("Unknown action: " + a);
                 }
             }
-            Quit();
         }
     }
 }

@@ -9,7 +9,7 @@ namespace HostGame
         public static int Main(string[] args)
         {
             var game = new Game(AppContext.BaseDirectory);
-            try { game.Boot(); game.Play(args); }
+            try { game.Boot(); game.Play(args); game.Quit(); }
             catch (ArgumentException e) { Console.Error.WriteLine(e.Message); return 2; }
             return 0;
         }
