@@ -43,6 +43,7 @@ namespace HostGame
             var run = new GameObject("Run Manager"); UnityEngine.Object.DontDestroyOnLoad(run);
             Run = run.AddComponent<RunManager>(); Run.levelShop = ShopLevel; run.AddComponent<AssetManager>();
             Stats = run.AddComponent<StatsManager>();
+            var statsScreen = new GameObject("Stats UI", typeof(RectTransform)); UnityEngine.Object.DontDestroyOnLoad(statsScreen); statsScreen.AddComponent<StatsUI>();
             Chainloader.Start();
         }
 
@@ -199,8 +200,10 @@ namespace HostGame
                 if (l.isActiveAndEnabled && l.intensity > 0 && l.gameObject.scene.IsValid()) text.Append("light " + l.name + " " + l.type + " intensity " + l.intensity.ToString("F2", CI) + " at " + l.transform.position + "\n");
             foreach (AudioSource s in Resources.FindObjectsOfTypeAll<AudioSource>())
                 foreach (var sound in s.SoundingNow()) text.Append("sound " + sound.Key.name + " on " + s.name + " at " + sound.Value.ToString("F2", CI) + " s volume " + s.volume.ToString("F2", CI) + "\n");
+            var particles = new SortedDictionary<string, int>();
             foreach (ParticleSystem p in Resources.FindObjectsOfTypeAll<ParticleSystem>())
-                if (p.isPlaying) text.Append("particles " + p.name + " at " + p.transform.position + "\n");
+                if (p.isPlaying) { string key = p.name + " at " + p.transform.position; particles.TryGetValue(key, out int n); particles[key] = n + 1; }
+            foreach (var p in particles) text.Append("particles " + p.Key + (p.Value > 1 ? " x" + p.Value : "") + "\n");
             text.Append("ambient intensity " + RenderSettings.ambientIntensity.ToString("F2", CI) + "\n");
             EngineLoop.Output(text.ToString().TrimEnd('\n'));
             return text.ToString();
@@ -232,6 +235,8 @@ namespace HostGame
                     case "impact": Impact(); break;
                     case "throw": Throw(); break;
                     case "melee": Melee(); break;
+                    case "tab": UnityEngine.InputSystem.Keyboard.current.tabKey.isPressed = true; break;
+                    case "untab": UnityEngine.InputSystem.Keyboard.current.tabKey.isPressed = false; break;
                     case "newgame": Stats.RunStartStats(); Stats.SaveFileCreate(); break;
                     case "save": Stats.SaveFileSave(); break;
                     case "load": Stats.LoadGame(actions[++i]); break;
