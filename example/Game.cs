@@ -18,6 +18,7 @@ namespace HostGame
         public string Root { get; }
         public RunManager Run { get; private set; }
         public StatsManager Stats { get; private set; }
+        public AudioClip ShopMusic { get; private set; }
         public Level ShopLevel { get; private set; }
         public Level NormalLevel { get; private set; }
         public GameObject Player { get; private set; }
@@ -39,6 +40,7 @@ namespace HostGame
             UnityEngine.InputSystem.Keyboard.current = new UnityEngine.InputSystem.Keyboard();
             ShopLevel = ScriptableObject.CreateInstance<Level>(); ShopLevel.name = "Level - Shop";
             NormalLevel = ScriptableObject.CreateInstance<Level>(); NormalLevel.name = "Level - Manor";
+            ShopMusic = AudioClip.Create("shop radio music", 22050 * 90, 1, 22050, false);
             var font = ScriptableObject.CreateInstance<TMP_FontAsset>(); font.name = "Teko-VariableFont_wght SDF 1";
             var run = new GameObject("Run Manager"); UnityEngine.Object.DontDestroyOnLoad(run);
             Run = run.AddComponent<RunManager>(); Run.levelShop = ShopLevel; run.AddComponent<AssetManager>();
@@ -137,6 +139,17 @@ namespace HostGame
             new GameObject("Shop Manager").AddComponent<ShopManager>().extractionPoint = point.transform;
             var radio = new GameObject("Shop Radio"); radio.transform.SetParent(counter.transform, false);
             radio.transform.localPosition = new Vector3(1, 1, 0); radio.AddComponent<ShopRadio>();
+            var music = radio.AddComponent<AudioSource>(); music.clip = ShopMusic; music.loop = true; music.volume = 0.6f; music.Play();
+            foreach (float x in new[] { -4f, 4f })
+            {
+                var lamp = new GameObject("Shop Lamp"); lamp.transform.position = new Vector3(x, 3.2f, 1);
+                Light light = lamp.AddComponent<Light>(); light.type = LightType.Point; light.intensity = 1.2f; light.range = 9;
+            }
+            var wall = Box("Shop Back Wall", new Vector3(0, 0, -3), new Vector3(24, 3.4f, 0.2f));
+            wall.AddComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(new Vector3(0, 1.7f, 0), new Vector3(24, 3.4f, 0.2f)) };
+            var paint = new Material(Shader.Find("Standard")); paint.SetColor("_Color", new Color(0.8f, 0.7f, 0.5f)); paint.SetColor("_EmissionColor", new Color(0.1f, 0.08f, 0.05f));
+            wall.AddComponent<MeshRenderer>().sharedMaterial = paint;
+            RenderSettings.ambientIntensity = 1f;
             SpawnPlayer(new Vector3(1.5f, 0, 4), 180);
         }
 

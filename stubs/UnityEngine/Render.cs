@@ -40,13 +40,19 @@ namespace UnityEngine
     public class Shader : Object
     {
         static readonly Dictionary<string, int> Ids = new Dictionary<string, int>();
-        static readonly string[] BuiltIn = { "Standard", "Unlit/Color", "Unlit/Texture", "Unlit/Transparent", "Sprites/Default", "Legacy Shaders/Particles/Additive", "Legacy Shaders/Particles/Alpha Blended", "Particles/Standard Unlit", "Hidden/Internal-Colored", "UI/Default" };
+        // The built-in shaders and the colour properties each declares.
+        static readonly Dictionary<string, string[]> BuiltIn = new Dictionary<string, string[]> {
+            ["Standard"] = new[] { "_Color", "_EmissionColor", "_MainTex" }, ["Unlit/Color"] = new[] { "_Color" }, ["Unlit/Texture"] = new[] { "_MainTex" },
+            ["Unlit/Transparent"] = new[] { "_MainTex" }, ["Sprites/Default"] = new[] { "_Color", "_MainTex" }, ["UI/Default"] = new[] { "_Color", "_MainTex" },
+            ["Legacy Shaders/Particles/Additive"] = new[] { "_TintColor", "_MainTex" }, ["Legacy Shaders/Particles/Alpha Blended"] = new[] { "_TintColor", "_MainTex" },
+            ["Particles/Standard Unlit"] = new[] { "_Color", "_EmissionColor", "_MainTex" }, ["Hidden/Internal-Colored"] = new[] { "_Color" } };
         static readonly Dictionary<string, Shader> Loaded = new Dictionary<string, Shader>();
+        internal string[] Properties = new string[0];
         public bool isSupported => true;
         public static Shader Find(string name)
         {
-            if (Array.IndexOf(BuiltIn, name) < 0) return null;
-            if (!Loaded.TryGetValue(name, out Shader s) || !s) Loaded[name] = s = new Shader { name = name };
+            if (name == null || !BuiltIn.TryGetValue(name, out string[] properties)) return null;
+            if (!Loaded.TryGetValue(name, out Shader s) || !s) Loaded[name] = s = new Shader { name = name, Properties = properties };
             return s;
         }
         public static int PropertyToID(string name) { lock (Ids) { if (!Ids.TryGetValue(name, out int id)) Ids[name] = id = Ids.Count + 1; return id; } }
@@ -58,7 +64,7 @@ namespace UnityEngine
         readonly Dictionary<int, float> floats = new Dictionary<int, float>();
         readonly HashSet<int> declared = new HashSet<int>();
         public Shader shader; public int renderQueue = 2000; public Texture mainTexture; public bool enableInstancing;
-        public Material(Shader shader) { this.shader = shader; name = shader ? shader.name : ""; foreach (string p in new[] { "_Color", "_EmissionColor", "_MainTex", "_TintColor", "_BaseColor" }) declared.Add(Shader.PropertyToID(p)); }
+        public Material(Shader shader) { this.shader = shader; name = shader ? shader.name : ""; if (shader) foreach (string p in shader.Properties) declared.Add(Shader.PropertyToID(p)); }
         public Material(Material source) : this(source.shader) { foreach (var c in source.colors) colors[c.Key] = c.Value; foreach (var f in source.floats) floats[f.Key] = f.Value; renderQueue = source.renderQueue; mainTexture = source.mainTexture; }
         public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
         public bool HasProperty(string n) => HasProperty(Shader.PropertyToID(n));
