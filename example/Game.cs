@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
 using BepInEx;
 using Photon.Pun;
@@ -65,7 +66,9 @@ namespace HostGame
             var eyes = new GameObject("Main Camera") { tag = "MainCamera" };
             eyes.transform.SetParent(Player.transform, false); eyes.transform.localPosition = new Vector3(0, 1.6f, 0);
             Camera = eyes.AddComponent<Camera>(); eyes.AddComponent<AudioListener>();
-            Player.AddComponent<PlayerController>(); Player.AddComponent<PlayerAvatar>();
+            Player.AddComponent<PlayerController>();
+            var view = Player.AddComponent<PhotonView>(); view.ViewID = 1; view.Owner = PhotonNetwork.LocalPlayer;
+            Player.AddComponent<PlayerAvatar>().photonView = view;
             var gun = new GameObject("Gun"); gun.transform.SetParent(eyes.transform, false); gun.transform.localPosition = new Vector3(0.25f, -0.2f, 0.4f);
             var muzzle = new GameObject("Muzzle"); muzzle.transform.SetParent(gun.transform, false); muzzle.transform.localPosition = new Vector3(0, 0, 0.3f);
             gun.AddComponent<ItemGun>().gunMuzzle = muzzle.transform;
@@ -158,9 +161,36 @@ namespace HostGame
         {
             SceneManager.LoadScene("Level - Manor");
             Run.levelCurrent = NormalLevel;
-            Box("Level Floor", new Vector3(0, -0.2f, 0), new Vector3(60, 0.2f, 60));
+            Box("Level Floor", new Vector3(0, -0.2f, 0), new Vector3(80, 0.2f, 80));
             SpawnPlayer(Vector3.zero, 0);
+            Enemies.Clear();
+            foreach (var (name, z) in new[] { ("Enemy - Hunter", 6f), ("Enemy - Brute", 11f), ("Enemy - Stalker", 25f) }) Enemies.Add(SpawnEnemy(name, new Vector3(0, 0, z)));
         }
+
+        public List<Enemy> Enemies { get; } = new List<Enemy>();
+        int nextViewId = 100;
+        public Enemy SpawnEnemy(string name, Vector3 at)
+        {
+            var root = new GameObject(name); root.transform.position = at; root.AddComponent<EnemyParent>().enemyName = name;
+            var body = new GameObject("Enemy"); body.transform.SetParent(root.transform, false);
+            var capsule = body.AddComponent<CapsuleCollider>(); capsule.center = new Vector3(0, 0.9f, 0); capsule.height = 1.8f; capsule.radius = 0.4f;
+            body.AddComponent<PhotonView>().ViewID = ++nextViewId;
+            body.AddComponent<EnemyVision>(); body.AddComponent<EnemyHealth>();
+            return body.AddComponent<Enemy>();
+        }
+
+        /// <summary>The nearest living enemy sees the player and starts chasing, as the game's AI would.</summary>
+        public Enemy Chase()
+        {
+            Enemy enemy = Enemies.Where(e => e).OrderBy(e => (e.transform.position - Player.transform.position).sqrMagnitude).First();
+            PlayerAvatar avatar = Player.GetComponent<PlayerAvatar>();
+            enemy.Vision.VisionTrigger(avatar.photonView.ViewID, avatar);
+            enemy.SetChaseTarget(avatar);
+            return enemy;
+        }
+
+        /// <summary>Every enemy gives up its chase.</summary>
+        public void Calm() { foreach (Enemy e in Enemies) if (e) e.TargetPlayerAvatar = null; }
 
         /// <summary>The game is hosted in a Photon room: this player is the master client, two other players are in it.</summary>
         public void Room()
@@ -250,6 +280,8 @@ namespace HostGame
                     case "melee": Melee(); break;
                     case "tab": UnityEngine.InputSystem.Keyboard.current.tabKey.isPressed = true; break;
                     case "untab": UnityEngine.InputSystem.Keyboard.current.tabKey.isPressed = false; break;
+                    case "chase": Chase(); break;
+                    case "calm": Calm(); break;
                     case "newgame": Stats.RunStartStats(); Stats.SaveFileCreate(); break;
                     case "save": Stats.SaveFileSave(); break;
                     case "load": Stats.LoadGame(actions[++i]); break;

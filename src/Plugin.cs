@@ -100,8 +100,10 @@ namespace PelbeTo
         object guardianRoom;
         float guardianPrune,guardianScanNext;
         string guardianLastId;
-        static readonly Dictionary<string,string[]> GuardianSpeciesStates;
-        static readonly HashSet<string> GuardianVisionHunters;
+        static readonly Dictionary<string,string[]> GuardianSpeciesStates=new Dictionary<string,string[]>{
+            {"EnemyTricycle",new[]{"BellRing"}},{"EnemyAnimal",new[]{"WreakHavoc"}},
+            {"EnemyGnome",new[]{"NoticeDelay"}},{"EnemyHeartHugger",new[]{"Lure","LureStart"}}};
+        static readonly HashSet<string> GuardianVisionHunters=new HashSet<string>{"EnemyShadow"};
         ConfigEntry<bool> gratitudeHud, celebrationAudio;
         AudioClip gratitudeMusic, finalePop;
         AudioSource gratitudeMusicSource;
