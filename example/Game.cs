@@ -69,6 +69,15 @@ namespace HostGame
             Player.AddComponent<PlayerController>();
             var view = Player.AddComponent<PhotonView>(); view.ViewID = 1; view.Owner = PhotonNetwork.LocalPlayer;
             Player.AddComponent<PlayerAvatar>().photonView = view;
+            // In a room the network puts the other players' avatars into the level too.
+            if (PhotonNetwork.InRoom)
+                foreach (var other in PhotonNetwork.CurrentRoom.Players.Values)
+                    if (other != PhotonNetwork.LocalPlayer)
+                    {
+                        var remote = new GameObject("Player " + other.ActorNumber); remote.transform.position = at + new Vector3(3 * other.ActorNumber, 0, 5);
+                        var remoteView = remote.AddComponent<PhotonView>(); remoteView.ViewID = other.ActorNumber * 1000 + 1; remoteView.Owner = other;
+                        remote.AddComponent<PlayerAvatar>().photonView = remoteView;
+                    }
             var gun = new GameObject("Gun"); gun.transform.SetParent(eyes.transform, false); gun.transform.localPosition = new Vector3(0.25f, -0.2f, 0.4f);
             var muzzle = new GameObject("Muzzle"); muzzle.transform.SetParent(gun.transform, false); muzzle.transform.localPosition = new Vector3(0, 0, 0.3f);
             gun.AddComponent<ItemGun>().gunMuzzle = muzzle.transform;
@@ -219,6 +228,28 @@ namespace HostGame
             return point;
         }
 
+        /// <summary>The other players of the room walk up to Fenrolio, within 3 m of him, and stand there.</summary>
+        public void Crowd()
+        {
+            int n = 0;
+            foreach (PlayerAvatar avatar in UnityEngine.Object.FindObjectsOfType<PlayerAvatar>())
+                if (avatar.gameObject != Player) avatar.transform.position = Npc.position + new Vector3(n++ % 2 == 0 ? 1.4f : -1.4f, 0, 1.6f);
+            Wait(0.5f);
+        }
+
+        /// <summary>The players beside Fenrolio crouch and stand up again, the given number of times, 0.6 s each.</summary>
+        public void Crouch(int times = 5)
+        {
+            var near = UnityEngine.Object.FindObjectsOfType<PlayerAvatar>().Where(a => (a.transform.position - Npc.position).magnitude <= 3f).ToArray();
+            for (int i = 0; i < times; i++)
+            {
+                foreach (PlayerAvatar a in near) a.isCrouching = true;
+                Wait(0.3f);
+                foreach (PlayerAvatar a in near) a.isCrouching = false;
+                Wait(0.3f);
+            }
+        }
+
         /// <summary>The game quits: every object is destroyed.</summary>
         public void Quit() => EngineLoop.Quit();
 
@@ -281,6 +312,8 @@ namespace HostGame
                     case "tab": UnityEngine.InputSystem.Keyboard.current.tabKey.isPressed = true; break;
                     case "untab": UnityEngine.InputSystem.Keyboard.current.tabKey.isPressed = false; break;
                     case "chase": Chase(); break;
+                    case "crowd": Crowd(); break;
+                    case "crouch": Crouch(); break;
                     case "calm": Calm(); break;
                     case "newgame": Stats.RunStartStats(); Stats.SaveFileCreate(); break;
                     case "save": Stats.SaveFileSave(); break;
