@@ -42,6 +42,7 @@ namespace HostGame
             ShopLevel = ScriptableObject.CreateInstance<Level>(); ShopLevel.name = "Level - Shop";
             NormalLevel = ScriptableObject.CreateInstance<Level>(); NormalLevel.name = "Level - Manor";
             ShopMusic = AudioClip.Create("shop radio music", 22050 * 90, 1, 22050, false);
+            LevelValuables.LoadCatalogue();
             var font = ScriptableObject.CreateInstance<TMP_FontAsset>(); font.name = "Teko-VariableFont_wght SDF 1";
             var run = new GameObject("Run Manager"); UnityEngine.Object.DontDestroyOnLoad(run);
             Run = run.AddComponent<RunManager>(); Run.levelShop = ShopLevel; run.AddComponent<AssetManager>();
@@ -174,9 +175,19 @@ namespace HostGame
             SpawnPlayer(Vector3.zero, 0);
             Enemies.Clear();
             foreach (var (name, z) in new[] { ("Enemy - Hunter", 6f), ("Enemy - Brute", 11f), ("Enemy - Stalker", 25f) }) Enemies.Add(SpawnEnemy(name, new Vector3(0, 0, z)));
+            Valuables = ValuableDirector.SpawnLevel(new Vector3(-3, 0, -4));
         }
 
         public List<Enemy> Enemies { get; } = new List<Enemy>();
+        public List<ValuableObject> Valuables { get; private set; } = new List<ValuableObject>();
+
+        /// <summary>The figurine in the level falls hard and loses a tenth of its value, as the game's physics reports it.</summary>
+        public void Break()
+        {
+            foreach (ValuableObject v in Valuables)
+                if (v && v.name.StartsWith("Valuable Fenrolio Figurine"))
+                    v.GetComponent<PhysGrabObjectImpactDetector>().BreakRPC(Mathf.Max(1, v.dollarValueCurrent * 0.1f), v.transform.position, 1, true);
+        }
         int nextViewId = 100;
         public Enemy SpawnEnemy(string name, Vector3 at)
         {
@@ -274,6 +285,7 @@ namespace HostGame
                 if (l.isActiveAndEnabled && l.intensity > 0 && l.gameObject.scene.IsValid()) text.Append("light " + l.name + " " + l.type + " intensity " + l.intensity.ToString("F2", CI) + " at " + l.transform.position + "\n");
             foreach (AudioSource s in Resources.FindObjectsOfTypeAll<AudioSource>())
                 foreach (var sound in s.SoundingNow()) text.Append("sound " + sound.Key.name + " on " + s.name + " at " + sound.Value.ToString("F2", CI) + " s volume " + s.volume.ToString("F2", CI) + "\n");
+            foreach (ValuableObject v in UnityEngine.Object.FindObjectsOfType<ValuableObject>()) text.Append("valuable " + v.name + " worth $" + v.dollarValueCurrent.ToString("F0", CI) + "\n");
             var particles = new SortedDictionary<string, int>();
             foreach (ParticleSystem p in Resources.FindObjectsOfTypeAll<ParticleSystem>())
                 if (p.isPlaying) { string key = p.name + " at " + p.transform.position; particles.TryGetValue(key, out int n); particles[key] = n + 1; }
@@ -286,7 +298,8 @@ namespace HostGame
         static void Tree(Transform t, int depth, StringBuilder into)
         {
             if (!t.gameObject.activeInHierarchy) return;
-            into.Append(new string(' ', depth * 2) + t.name + " " + t.position + " rot " + t.eulerAngles + "\n");
+            Renderer r = t.GetComponent<Renderer>();
+            into.Append(new string(' ', depth * 2) + t.name + " " + t.position + " rot " + t.eulerAngles + (r && !r.enabled ? " (renderer off)" : "") + "\n");
             foreach (Transform child in t) Tree(child, depth + 1, into);
         }
 
@@ -312,6 +325,7 @@ namespace HostGame
                     case "tab": UnityEngine.InputSystem.Keyboard.current.tabKey.isPressed = true; break;
                     case "untab": UnityEngine.InputSystem.Keyboard.current.tabKey.isPressed = false; break;
                     case "chase": Chase(); break;
+                    case "break": Break(); break;
                     case "crowd": Crowd(); break;
                     case "crouch": Crouch(); break;
                     case "calm": Calm(); break;

@@ -23,10 +23,15 @@ namespace HostGame
             Manager = new GameObject("BepInEx_Manager"); UnityEngine.Object.DontDestroyOnLoad(Manager);
             string folder = Paths.PluginPath;
             if (!Directory.Exists(folder)) return;
+            // Every plugin assembly is loaded before any plugin starts, so soft dependencies are there.
+            var assemblies = new List<Assembly>();
             foreach (string dll in Directory.GetFiles(folder, "*.dll"))
             {
                 string path = Path.GetFullPath(dll);
                 if (!Loaded.TryGetValue(path, out Assembly assembly)) Loaded[path] = assembly = Context.LoadFromAssemblyPath(path);
+                assemblies.Add(assembly);
+            }
+            foreach (Assembly assembly in assemblies)
                 foreach (Type type in assembly.GetTypes())
                     if (typeof(BaseUnityPlugin).IsAssignableFrom(type) && type.GetCustomAttribute<BepInPlugin>() != null)
                     {
@@ -34,7 +39,6 @@ namespace HostGame
                         BepInEx.Logging.Logger.Write("[Info   :   BepInEx] Loading [" + meta.Name + " " + meta.Version + "]");
                         Plugins.Add((BaseUnityPlugin)Manager.AddComponent(type));
                     }
-            }
         }
     }
 }

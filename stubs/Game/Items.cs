@@ -14,7 +14,7 @@ public class PlayerAvatar : MonoBehaviour
 
 public class PhysGrabObject : MonoBehaviour { public Rigidbody rb; void Awake() { rb = GetComponent<Rigidbody>(); } }
 
-public class PhysGrabObjectImpactDetector : MonoBehaviour
+public partial class PhysGrabObjectImpactDetector : MonoBehaviour
 {
     public bool impactHappened;
     public float impactHardThreshold = 3f;

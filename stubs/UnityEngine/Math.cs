@@ -184,6 +184,7 @@ namespace UnityEngine
         public static float Exp(float v) => (float)Math.Exp(v);
         public static float Pow(float a, float b) => (float)Math.Pow(a, b);
         public static float Floor(float v) => (float)Math.Floor(v);
+        public static float Round(float v) => (float)Math.Round(v, MidpointRounding.ToEven);
         public static int FloorToInt(float v) => (int)Math.Floor(v);
         public static int RoundToInt(float v) => (int)Math.Round(v, MidpointRounding.ToEven);
         public static float Min(float a, float b) => a < b ? a : b;
