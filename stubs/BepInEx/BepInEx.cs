@@ -63,10 +63,8 @@ namespace BepInEx.Logging
             if ((level & Logger.ConsoleLevels) == 0) return;
             Logger.Write(string.Format("[{0,-7}:{1,10}] {2}", level, SourceName, data));
         }
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
@@ -171,8 +169,6 @@ namespace BepInEx.Configuration
             if (SaveOnConfigSet) Save();
             return entry;
         }
-        public bool ContainsKey(ConfigDefinition d) => entries.ContainsKey(d);
-        public ConfigEntryBase this[ConfigDefinition d] => entries[d];
         internal void OnSettingChanged() { if (SaveOnConfigSet) Save(); }
         public void Save()
         {

@@ -16,7 +16,6 @@ namespace ExitGames.Client.Photon
     {
         public bool Reliability;
         public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
-        public static readonly SendOptions SendUnreliable = new SendOptions { Reliability = false };
     }
     public class EventData
     {
@@ -29,31 +28,24 @@ namespace ExitGames.Client.Photon
 namespace Photon.Realtime
 {
     public enum ReceiverGroup : byte { Others = 0, All = 1, MasterClient = 2 }
-    public enum EventCaching : byte { DoNotCache = 0 }
-    public class RaiseEventOptions { public ReceiverGroup Receivers; public int[] TargetActors; public EventCaching CachingOption; public byte InterestGroup; public static readonly RaiseEventOptions Default = new RaiseEventOptions(); }
+    public class RaiseEventOptions { public ReceiverGroup Receivers; public int[] TargetActors; public static readonly RaiseEventOptions Default = new RaiseEventOptions(); }
     public interface IOnEventCallback { void OnEvent(EventData photonEvent); }
 
     public class Player
     {
         public int ActorNumber { get; }
-        public string NickName { get; set; }
-        public bool IsLocal => Photon.Pun.PhotonNetwork.LocalPlayer == this;
-        public bool IsMasterClient => Photon.Pun.PhotonNetwork.MasterClient == this;
-        public Player(int actorNumber, string nickName = null) { ActorNumber = actorNumber; NickName = nickName ?? "Player " + actorNumber; }
-        public override string ToString() => "#" + ActorNumber.ToString("00") + " '" + NickName + "'";
+        public Player(int actorNumber) { ActorNumber = actorNumber; }
     }
 
     public class RoomInfo
     {
         public Hashtable CustomProperties { get; } = new Hashtable();
-        public string Name { get; protected set; }
     }
 
     public class Room : RoomInfo
     {
         public Dictionary<int, Player> Players { get; } = new Dictionary<int, Player>();
-        public int PlayerCount => Players.Count;
-        public Room(string name) { Name = name; }
+        public Room(string name) { }
         /// <summary>Merges the given keys into the room's properties; a null value removes its key.</summary>
         public bool SetCustomProperties(Hashtable changes, Hashtable expected = null, object webFlags = null)
         {
@@ -77,10 +69,9 @@ namespace Photon.Pun
         public static readonly List<RaiseEventOptions> SentOptions = new List<RaiseEventOptions>();
         public static bool OfflineMode { get; set; }
         public static Room CurrentRoom { get; private set; }
-        public static Player LocalPlayer { get; private set; } = new Player(1, "Local");
+        public static Player LocalPlayer { get; private set; } = new Player(1);
         public static Player MasterClient { get; private set; }
         public static bool InRoom => CurrentRoom != null;
-        public static bool IsConnected => InRoom;
         public static bool IsMasterClient => !InRoom || MasterClient == LocalPlayer;
         /// <summary>Milliseconds added to the local clock to give the room's server clock.</summary>
         public static long ServerClockOffsetMs { get; set; }
@@ -89,10 +80,9 @@ namespace Photon.Pun
         public static double Time => InRoom ? (uint)ServerTimestamp / 1000.0 : UnityEngine.Time.unscaledTimeAsDouble;
         public static bool CreateRoom(string roomName)
         {
-            CurrentRoom = new Room(roomName); LocalPlayer = new Player(1, "Local");
+            CurrentRoom = new Room(roomName); LocalPlayer = new Player(1);
             CurrentRoom.Players[1] = LocalPlayer; MasterClient = LocalPlayer; return true;
         }
-        public static bool LeaveRoom() { CurrentRoom = null; MasterClient = null; return true; }
         public static bool SetMasterClient(Player player) { if (!InRoom || !CurrentRoom.Players.ContainsValue(player)) return false; MasterClient = player; return true; }
         public static void AddCallbackTarget(object target) { if (!targets.Contains(target)) targets.Add(target); }
         public static void RemoveCallbackTarget(object target) { targets.Remove(target); }
@@ -113,7 +103,7 @@ namespace Photon.Pun
         /// <summary>The network hands an event from a player in the room to this client's callback targets.</summary>
         public static void ReceiveEvent(EventData ev) { foreach (object t in targets.ToArray()) (t as IOnEventCallback)?.OnEvent(ev); }
         /// <summary>Back to a fresh, offline client.</summary>
-        public static void Reset() { targets.Clear(); SentEvents.Clear(); SentOptions.Clear(); CurrentRoom = null; MasterClient = null; OfflineMode = false; ServerClockOffsetMs = 0; LocalPlayer = new Player(1, "Local"); }
+        public static void Reset() { targets.Clear(); SentEvents.Clear(); SentOptions.Clear(); CurrentRoom = null; MasterClient = null; OfflineMode = false; ServerClockOffsetMs = 0; LocalPlayer = new Player(1); }
     }
 
     public class PhotonView : UnityEngine.MonoBehaviour
@@ -122,13 +112,10 @@ namespace Photon.Pun
         public Player Owner;
         public int OwnerActorNr => Owner != null ? Owner.ActorNumber : 0;
         public bool IsMine => !PhotonNetwork.InRoom || Owner == null || Owner == PhotonNetwork.LocalPlayer;
-        public bool AmOwner => IsMine;
         public static PhotonView Find(int viewId)
         {
             foreach (PhotonView v in UnityEngine.Resources.FindObjectsOfTypeAll<PhotonView>()) if (v.ViewID == viewId && v.gameObject.scene.isLoaded) return v;
             return null;
         }
     }
-
-    public class MonoBehaviourPun : UnityEngine.MonoBehaviour { public PhotonView photonView => GetComponent<PhotonView>(); }
 }

@@ -5,35 +5,25 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class AnimationClip : Object { public float length, frameRate = 30; public bool legacy; public WrapMode wrapMode; }
-    public enum WrapMode { Default = 0, Once = 1, Loop = 2, PingPong = 4, ClampForever = 8 }
+    public class AnimationClip : Object { public float length; }
     public class RuntimeAnimatorController : Object { public AnimationClip[] animationClips = new AnimationClip[0]; }
     public class Animator : Behaviour
     {
         public RuntimeAnimatorController runtimeAnimatorController; public AnimatorCullingMode cullingMode; public bool applyRootMotion; public float speed = 1;
-        public Avatar avatar; public AnimatorUpdateMode updateMode;
-        public void Rebind() { }
-        public void Update(float deltaTime) { }
     }
-    public class Avatar : Object { }
-    public enum AnimatorUpdateMode { Normal, AnimatePhysics, UnscaledTime }
 }
 
 namespace UnityEngine.Playables
 {
     public enum DirectorUpdateMode { DSPClock, GameTime, UnscaledGameTime, Manual }
-    public enum PlayState { Paused, Playing }
     public sealed class PlayableNode { internal double Time, Speed = 1; public AnimationClip Clip; public float[] Weights = new float[0]; public PlayableNode[] Inputs = new PlayableNode[0]; public GraphData Graph; }
-    public sealed class GraphData { internal string Name; public bool Alive = true, Playing; public DirectorUpdateMode Mode; public readonly List<object> Outputs = new List<object>(); public int Evaluations; }
+    public sealed class GraphData { internal string Name; public bool Alive = true, Playing; public DirectorUpdateMode Mode; public int Evaluations; }
     public struct PlayableGraph
     {
         internal GraphData data;
-        public static PlayableGraph Create() => Create("");
         public static PlayableGraph Create(string name) => new PlayableGraph { data = new GraphData { Name = name } };
         public bool IsValid() => data != null && data.Alive;
-        public bool IsPlaying() => IsValid() && data.Playing;
         public void SetTimeUpdateMode(DirectorUpdateMode mode) { data.Mode = mode; }
-        public DirectorUpdateMode GetTimeUpdateMode() => data.Mode;
         public void Play() { data.Playing = true; }
         public void Stop() { data.Playing = false; }
         public void Evaluate() => Evaluate(0f);
@@ -49,12 +39,9 @@ namespace UnityEngine.Playables
     public static class PlayableExtensions
     {
         public static void SetTime<U>(this U p, double t) where U : struct, IPlayable { p.Node.Time = t; }
-        public static double GetTime<U>(this U p) where U : struct, IPlayable => p.Node.Time;
         public static void SetSpeed<U>(this U p, double s) where U : struct, IPlayable { p.Node.Speed = s; }
-        public static double GetSpeed<U>(this U p) where U : struct, IPlayable => p.Node.Speed;
         public static void SetInputWeight<U>(this U p, int input, float w) where U : struct, IPlayable { if (p.Node.Weights.Length <= input) Array.Resize(ref p.Node.Weights, input + 1); p.Node.Weights[input] = w; }
         public static float GetInputWeight<U>(this U p, int input) where U : struct, IPlayable => input < p.Node.Weights.Length ? p.Node.Weights[input] : 0;
-        public static bool IsValid<U>(this U p) where U : struct, IPlayable => p.Node != null && p.Node.Graph.Alive;
     }
 }
 
@@ -70,13 +57,11 @@ namespace UnityEngine.Animations
     {
         PlayableNode node; public PlayableNode Node => node;
         public static AnimationClipPlayable Create(PlayableGraph graph, AnimationClip clip) => new AnimationClipPlayable { node = new PlayableNode { Graph = graph.data, Clip = clip } };
-        public AnimationClip GetAnimationClip() => node.Clip;
-        public void SetApplyFootIK(bool v) { }
     }
     public struct AnimationPlayableOutput
     {
         public Animator Target; internal PlayableNode Source;
-        public static AnimationPlayableOutput Create(PlayableGraph graph, string name, Animator target) { var o = new AnimationPlayableOutput { Target = target }; graph.data.Outputs.Add(o); return o; }
+        public static AnimationPlayableOutput Create(PlayableGraph graph, string name, Animator target) => new AnimationPlayableOutput { Target = target };
         public void SetSourcePlayable<V>(V playable) where V : struct, IPlayable { Source = playable.Node; }
     }
 }

@@ -7,7 +7,6 @@ namespace UnityEngine
 {
     public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }
-    public enum FFTWindow { Rectangular, Triangle, Hamming, Hanning, Blackman, BlackmanHarris }
 
     public class AudioClip : Object
     {
@@ -34,9 +33,8 @@ namespace UnityEngine
 
     public class AudioSource : Behaviour
     {
-        public AudioClip clip; public float volume = 1, pitch = 1, spatialBlend, minDistance = 1, maxDistance = 500, dopplerLevel = 1, spread, reverbZoneMix = 1;
-        public bool loop, playOnAwake = true, mute, spatialize, bypassEffects, ignoreListenerPause;
-        public int priority = 128;
+        public AudioClip clip; public float volume = 1, pitch = 1, spatialBlend, minDistance = 1, maxDistance = 500, dopplerLevel = 1;
+        public bool loop, playOnAwake = true;
         public AudioRolloffMode rolloffMode;
         [NonSerialized] bool playing; [NonSerialized] float startedAt, startOffset;
         [NonSerialized] readonly List<KeyValuePair<AudioClip, float>> oneShots = new List<KeyValuePair<AudioClip, float>>();
@@ -44,7 +42,6 @@ namespace UnityEngine
             EngineLoop.Output("[Audio] " + s.name + " plays " + (c ? c.name : "nothing") + " at " + at.ToString("F2", CultureInfo.InvariantCulture) + "s volume " + vol.ToString("F2", CultureInfo.InvariantCulture));
         public void Play() { if (!clip) return; playing = true; startedAt = Time.time; Print(this, clip, startOffset, volume); }
         public void Stop() { playing = false; startOffset = 0; oneShots.Clear(); }
-        public void Pause() { if (playing) { startOffset = time; playing = false; } }
         public void PlayOneShot(AudioClip c) => PlayOneShot(c, 1f);
         public void PlayOneShot(AudioClip c, float volumeScale) { if (!c) return; oneShots.Add(new KeyValuePair<AudioClip, float>(c, Time.time)); Print(this, c, 0, volume * volumeScale); }
         float Elapsed => (Time.time - startedAt) * pitch + startOffset;
@@ -73,7 +70,5 @@ namespace UnityEngine
         }
         /// <summary>What this source sounds now: each clip with its playback time (the host's view of the speakers).</summary>
         public KeyValuePair<AudioClip, float>[] SoundingNow() => isActiveAndEnabled ? new List<KeyValuePair<AudioClip, float>>(Sounding).ToArray() : new KeyValuePair<AudioClip, float>[0];
-        public void GetOutputData(float[] samples, int channel) { Array.Clear(samples, 0, samples.Length); }
-        public void GetSpectrumData(float[] samples, int channel, FFTWindow window) { Array.Clear(samples, 0, samples.Length); }
     }
 }

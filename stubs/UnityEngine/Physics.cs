@@ -6,37 +6,22 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum RigidbodyConstraints { None = 0, FreezeAll = 126 }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum ForceMode { Force, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
 
     public struct RaycastHit
     {
         public Vector3 point, normal; public float distance; internal Collider m_Collider;
         public Collider collider => m_Collider;
-        public Transform transform => m_Collider ? m_Collider.transform : null;
-        public Rigidbody rigidbody => m_Collider ? m_Collider.attachedRigidbody : null;
     }
 
     public class Rigidbody : Component
     {
-        public bool isKinematic, useGravity = true, detectCollisions = true;
-        public float mass = 1, drag, angularDrag = 0.05f;
-        public Vector3 velocity, angularVelocity;
-        public RigidbodyConstraints constraints;
-        public CollisionDetectionMode collisionDetectionMode;
-        public RigidbodyInterpolation interpolation;
-        public Vector3 position { get { return transform.position; } set { transform.position = value; } }
-        public Quaternion rotation { get { return transform.rotation; } set { transform.rotation = value; } }
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) { if (mode == ForceMode.VelocityChange) velocity += force; else if (mode == ForceMode.Impulse) velocity += force / mass; }
-        public void MovePosition(Vector3 p) { transform.position = p; }
+        public bool isKinematic, useGravity = true;
+        public Vector3 velocity;
     }
 
     public abstract class Collider : Component
     {
         public bool enabled = true, isTrigger;
-        public float contactOffset = 0.01f;
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
         internal abstract bool LocalRay(Vector3 o, Vector3 d, out float t, out Vector3 n);
         internal abstract Vector3 LocalClosest(Vector3 p);
@@ -69,7 +54,6 @@ namespace UnityEngine
         static float Nz(float v) => Math.Abs(v) < 1e-9f ? 1e-9f : v;
         public Vector3 ClosestPoint(Vector3 position) => transform.TransformPoint(LocalClosest(transform.InverseTransformPoint(position)));
         internal float Distance(Vector3 p) => (ClosestPoint(p) - p).magnitude;
-        public Vector3 ClosestPointOnBounds(Vector3 p) => bounds.ClosestPoint(p);
     }
 
     public class BoxCollider : Collider
@@ -151,7 +135,7 @@ namespace UnityEngine
 
     public class MeshCollider : Collider
     {
-        public Mesh sharedMesh; public bool convex;
+        public Mesh sharedMesh;
         internal override Bounds LocalBounds => sharedMesh ? sharedMesh.bounds : new Bounds();
         internal override Vector3 LocalClosest(Vector3 p) => LocalBounds.ClosestPoint(p);
         internal override bool LocalRay(Vector3 o, Vector3 d, out float t, out Vector3 n) { t = 0; n = Vector3.zero; return sharedMesh && BoxCollider.BoxRay(LocalBounds, o, d, out t, out n); }
@@ -172,17 +156,13 @@ namespace UnityEngine
         public Collider collider { get; }
         public Vector3 relativeVelocity { get; }
         public Vector3 impulse { get; }
-        public GameObject gameObject => collider ? collider.gameObject : null;
-        public Transform transform => collider ? collider.transform : null;
-        public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
         public int contactCount => m_Contacts.Length;
         public ContactPoint GetContact(int i) => m_Contacts[i];
-        public ContactPoint[] contacts => (ContactPoint[])m_Contacts.Clone();
     }
 
     public static class Physics
     {
-        public const int DefaultRaycastLayers = -5, AllLayers = -1, IgnoreRaycastLayer = 4;
+        public const int DefaultRaycastLayers = -5, AllLayers = -1;
         public static bool queriesHitTriggers = true;
         static IEnumerable<Collider> Candidates(int mask, QueryTriggerInteraction q)
         {
@@ -197,7 +177,6 @@ namespace UnityEngine
             foreach (Collider c in Candidates(layerMask, q)) if (c.Raycast(ray, out RaycastHit h, maxDistance)) hits.Add(h);
             return hits.ToArray();
         }
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, q);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask, QueryTriggerInteraction q)
         {
             hit = default(RaycastHit); bool any = false;
@@ -207,7 +186,6 @@ namespace UnityEngine
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask) => Raycast(origin, direction, out hit, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance) => Raycast(origin, direction, out hit, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit) => Raycast(origin, direction, out hit, float.PositiveInfinity);
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Raycast(origin, direction, out RaycastHit _, maxDistance, layerMask, q);
         public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance, int layerMask, QueryTriggerInteraction q) => Raycast(ray.origin, ray.direction, out hit, maxDistance, layerMask, q);
         public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance, int layerMask) => Raycast(ray.origin, ray.direction, out hit, maxDistance, layerMask);
         public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance) => Raycast(ray.origin, ray.direction, out hit, maxDistance);
@@ -229,7 +207,6 @@ namespace UnityEngine
             foreach (Collider c in Candidates(layerMask, q)) if (SegmentDistance(c, start, end, out Vector3 _) <= radius) return true;
             return false;
         }
-        public static bool CheckSphere(Vector3 p, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => CheckCapsule(p, p, radius, layerMask, q);
         public static Collider[] OverlapSphere(Vector3 p, float radius, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
             var r = new List<Collider>(); foreach (Collider c in Candidates(layerMask, q)) if (c.Distance(p) <= radius) r.Add(c); return r.ToArray();

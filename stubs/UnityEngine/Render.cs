@@ -10,19 +10,14 @@ namespace UnityEngine
     public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum LineAlignment { View, TransformZ, Local = 1 }
-    public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
     public enum ParticleSystemSimulationSpace { Local, World, Custom }
     public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Circle = 10, Edge = 12 }
     public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
-    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
     public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
     public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
 
-    public class Texture : Object { public int width, height; public TextureWrapMode wrapMode; public FilterMode filterMode; }
+    public class Texture : Object { public int width, height; public TextureWrapMode wrapMode; }
     public class Texture2D : Texture
     {
         Color32[] pixels;
@@ -30,11 +25,7 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; pixels = new Color32[width * height]; }
         public void SetPixels32(Color32[] c) { pixels = (Color32[])c.Clone(); }
         public void SetPixels(Color[] c) { for (int i = 0; i < c.Length && i < pixels.Length; i++) pixels[i] = c[i]; }
-        public void SetPixel(int x, int y, Color c) { pixels[y * width + x] = c; }
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
         public void Apply() { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
-        public static Texture2D whiteTexture => new Texture2D(4, 4);
     }
 
     public class Shader : Object
@@ -61,11 +52,10 @@ namespace UnityEngine
     public class Material : Object
     {
         readonly Dictionary<int, Color> colors = new Dictionary<int, Color>();
-        readonly Dictionary<int, float> floats = new Dictionary<int, float>();
         readonly HashSet<int> declared = new HashSet<int>();
-        public Shader shader; public int renderQueue = 2000; public Texture mainTexture; public bool enableInstancing;
+        public Shader shader; public int renderQueue = 2000; public Texture mainTexture;
         public Material(Shader shader) { this.shader = shader; name = shader ? shader.name : ""; if (shader) foreach (string p in shader.Properties) declared.Add(Shader.PropertyToID(p)); }
-        public Material(Material source) : this(source.shader) { foreach (var c in source.colors) colors[c.Key] = c.Value; foreach (var f in source.floats) floats[f.Key] = f.Value; renderQueue = source.renderQueue; mainTexture = source.mainTexture; }
+        public Material(Material source) : this(source.shader) { foreach (var c in source.colors) colors[c.Key] = c.Value; renderQueue = source.renderQueue; mainTexture = source.mainTexture; }
         public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
         public bool HasProperty(string n) => HasProperty(Shader.PropertyToID(n));
         public bool HasProperty(int id) => declared.Contains(id);
@@ -73,12 +63,6 @@ namespace UnityEngine
         public Color GetColor(int id) => colors.TryGetValue(id, out Color c) ? c : id == Shader.PropertyToID("_EmissionColor") ? Color.black : Color.white;
         public void SetColor(string n, Color c) => SetColor(Shader.PropertyToID(n), c);
         public void SetColor(int id, Color c) { colors[id] = c; }
-        public float GetFloat(string n) => floats.TryGetValue(Shader.PropertyToID(n), out float f) ? f : 0;
-        public void SetFloat(string n, float v) { floats[Shader.PropertyToID(n)] = v; }
-        public void SetFloat(int id, float v) { floats[id] = v; }
-        public void SetInt(string n, int v) { floats[Shader.PropertyToID(n)] = v; }
-        public void EnableKeyword(string k) { }
-        public void DisableKeyword(string k) { }
     }
 
     public sealed class MaterialPropertyBlock
@@ -88,30 +72,26 @@ namespace UnityEngine
         public void Clear() => colors.Clear();
         public void SetColor(int id, Color c) { colors[id] = c; }
         public void SetColor(string n, Color c) => SetColor(Shader.PropertyToID(n), c);
-        public Color GetColor(int id) => colors.TryGetValue(id, out Color c) ? c : Color.clear;
+        public Color GetColor(int id) => colors.TryGetValue(id, out Color c) ? c : new Color(0, 0, 0, 0);
         public Color GetColor(string n) => GetColor(Shader.PropertyToID(n));
-        public bool HasColor(int id) => colors.ContainsKey(id);
         internal void CopyFrom(MaterialPropertyBlock b) { colors.Clear(); foreach (var c in b.colors) colors[c.Key] = c.Value; }
     }
 
     public class Mesh : Object
     {
         public Vector3[] vertices = new Vector3[0];
-        public int[] triangles = new int[0];
         public Bounds bounds;
         public bool isReadable = true;
         readonly List<string> blendShapes = new List<string>();
         public int vertexCount => vertices.Length;
         public int blendShapeCount => blendShapes.Count;
         public string GetBlendShapeName(int i) => blendShapes[i];
-        public int GetBlendShapeIndex(string n) => blendShapes.IndexOf(n);
         public void AddBlendShapeFrame(string n, float weight, Vector3[] dv, Vector3[] dn, Vector3[] dt) { if (!blendShapes.Contains(n)) blendShapes.Add(n); }
         public void RecalculateBounds()
         {
             if (vertices.Length == 0) { bounds = new Bounds(); return; }
             Bounds b = new Bounds(vertices[0], Vector3.zero); foreach (Vector3 v in vertices) b.Encapsulate(v); bounds = b;
         }
-        public void Clear() { vertices = new Vector3[0]; triangles = new int[0]; }
     }
 
     public class MeshFilter : Component { public Mesh sharedMesh; public Mesh mesh { get { return sharedMesh; } set { sharedMesh = value; } } }
@@ -119,12 +99,9 @@ namespace UnityEngine
     public class Renderer : Component
     {
         public bool enabled = true; public Material[] sharedMaterials = new Material[0];
-        public int sortingOrder; public bool receiveShadows = true; public Rendering.ShadowCastingMode shadowCastingMode = Rendering.ShadowCastingMode.On;
         [NonSerialized] readonly Dictionary<int, MaterialPropertyBlock> blocks = new Dictionary<int, MaterialPropertyBlock>();
         public Material sharedMaterial { get { return sharedMaterials.Length > 0 ? sharedMaterials[0] : null; } set { sharedMaterials = new[] { value }; } }
         public Material material { get { if (sharedMaterials.Length > 0 && sharedMaterials[0]) sharedMaterials[0] = new Material(sharedMaterials[0]); return sharedMaterial; } set { sharedMaterial = value; } }
-        public Material[] materials { get { return sharedMaterials; } set { sharedMaterials = value; } }
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
         internal virtual Bounds LocalBoundsOf() { MeshFilter f = GetComponent<MeshFilter>(); return f && f.sharedMesh ? f.sharedMesh.bounds : new Bounds(); }
         public Bounds localBounds { get { return LocalBoundsOf(); } set { } }
         public Bounds bounds
@@ -146,35 +123,32 @@ namespace UnityEngine
     public class MeshRenderer : Renderer { }
     public class SkinnedMeshRenderer : Renderer
     {
-        public Mesh sharedMesh; public bool updateWhenOffscreen; public Transform rootBone; public Transform[] bones = new Transform[0];
+        public Mesh sharedMesh; public bool updateWhenOffscreen;
         public float[] weights = new float[0];
         internal override Bounds LocalBoundsOf() => sharedMesh ? sharedMesh.bounds : new Bounds();
         public void SetBlendShapeWeight(int index, float value) { if (weights.Length <= index) Array.Resize(ref weights, index + 1); weights[index] = value; }
-        public float GetBlendShapeWeight(int index) => index < weights.Length ? weights[index] : 0;
         public void BakeMesh(Mesh into) { into.vertices = sharedMesh ? (Vector3[])sharedMesh.vertices.Clone() : new Vector3[0]; into.RecalculateBounds(); }
     }
 
     public class Light : Behaviour
     {
-        public LightType type = LightType.Point; public Color color = Color.white; public float intensity = 1, range = 10, spotAngle = 30, innerSpotAngle, bounceIntensity = 1, shadowStrength = 1;
-        public LightShadows shadows; public LightRenderMode renderMode; public int cullingMask = -1;
+        public LightType type = LightType.Point; public Color color = Color.white; public float intensity = 1, range = 10, spotAngle = 30;
+        public LightShadows shadows; public LightRenderMode renderMode;
     }
 
     public class LineRenderer : Renderer
     {
         public int positionCount { get { return points.Length; } set { Array.Resize(ref points, value); } }
         [SerializeField] Vector3[] points = new Vector3[0];
-        public float startWidth = 1, endWidth = 1, widthMultiplier = 1; public Color startColor = Color.white, endColor = Color.white;
-        public bool useWorldSpace = true, loop; public int numCapVertices, numCornerVertices; public LineAlignment alignment; public LineTextureMode textureMode;
+        public float startWidth = 1, endWidth = 1; public Color startColor = Color.white, endColor = Color.white;
+        public bool useWorldSpace = true, loop;
         public void SetPosition(int i, Vector3 p) { points[i] = p; }
-        public Vector3 GetPosition(int i) => points[i];
-        public void SetPositions(Vector3[] p) { points = (Vector3[])p.Clone(); }
     }
 
     public class TrailRenderer : Renderer
     {
-        public float time = 5, startWidth = 1, endWidth = 1, minVertexDistance = 0.1f, widthMultiplier = 1; public Color startColor = Color.white, endColor = Color.white;
-        public bool emitting = true, autodestruct; public int numCapVertices; public Gradient colorGradient; public AnimationCurve widthCurve;
+        public float time = 5, startWidth = 1, endWidth = 1, minVertexDistance = 0.1f; public Color startColor = Color.white, endColor = Color.white;
+        public bool emitting = true;
         public void Clear() { }
     }
 
@@ -184,7 +158,6 @@ namespace UnityEngine
         public Keyframe[] keys;
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
         public static AnimationCurve Linear(float t0, float v0, float t1, float v1) => new AnimationCurve(new Keyframe(t0, v0), new Keyframe(t1, v1));
-        public static AnimationCurve EaseInOut(float t0, float v0, float t1, float v1) => new AnimationCurve(new Keyframe(t0, v0), new Keyframe(t1, v1));
         public float Evaluate(float t)
         {
             if (keys.Length == 0) return 0; if (t <= keys[0].time) return keys[0].value;
@@ -202,19 +175,16 @@ namespace UnityEngine
 
     public static class RenderSettings
     {
-        public static Color ambientLight = new Color(0.2f, 0.2f, 0.2f), ambientSkyColor = new Color(0.2f, 0.2f, 0.2f), ambientEquatorColor = new Color(0.1f, 0.1f, 0.1f), ambientGroundColor = new Color(0.05f, 0.05f, 0.05f), fogColor = Color.white;
-        public static float ambientIntensity = 1f, fogDensity, reflectionIntensity = 1f;
-        public static bool fog;
-        public static Rendering.AmbientMode ambientMode;
+        public static Color ambientSkyColor = new Color(0.2f, 0.2f, 0.2f), ambientEquatorColor = new Color(0.1f, 0.1f, 0.1f), ambientGroundColor = new Color(0.05f, 0.05f, 0.05f);
+        public static float ambientIntensity = 1f;
     }
 
     public class Camera : Behaviour
     {
-        public float depth, fieldOfView = 60, nearClipPlane = 0.3f, farClipPlane = 1000, aspect = 16f / 9f;
-        public Texture targetTexture; public int cullingMask = -1; public CameraClearFlags clearFlags; public Color backgroundColor; public bool orthographic;
+        public float depth, fieldOfView = 60, aspect = 16f / 9f;
+        public Texture targetTexture;
         public static Camera main { get { foreach (Camera c in allCameras) if (c.CompareTag("MainCamera")) return c; return null; } }
         public static Camera[] allCameras { get { var r = new List<Camera>(); foreach (Object o in Object.Live.ToArray()) if (o is Camera c && c.isActiveAndEnabled && c.gameObject.scene.isLoaded) r.Add(c); return r.ToArray(); } }
-        public static int allCamerasCount => allCameras.Length;
         public Vector3 WorldToScreenPoint(Vector3 p)
         {
             Vector3 l = transform.InverseTransformPoint(p); float f = (float)(1 / Math.Tan(fieldOfView * Mathf.Deg2Rad / 2));
@@ -224,11 +194,8 @@ namespace UnityEngine
 
     public sealed class ParticleSystemRenderer : Renderer
     {
-        public ParticleSystemRenderMode renderMode; public float minParticleSize, maxParticleSize = 0.5f, lengthScale = 2, velocityScale, sortingFudge, cameraVelocityScale;
-        public Mesh mesh; public ParticleSystemSortMode sortMode; public Material trailMaterial; public ParticleSystemRenderSpace alignment;
+        public ParticleSystemRenderMode renderMode; public float minParticleSize, maxParticleSize = 0.5f;
     }
-    public enum ParticleSystemSortMode { None, Distance, OldestInFront, YoungestInFront }
-    public enum ParticleSystemRenderSpace { View, World, Local, Facing, Velocity }
 
     [RequireComponent(typeof(ParticleSystemRenderer))]
     public sealed class ParticleSystem : Component
@@ -265,8 +232,7 @@ namespace UnityEngine
         {
             public float duration = 5, startDelay, simulationSpeed = 1; public bool loop = true, playOnAwake = true, prewarm;
             public MinMaxCurve startLifetime = 5, startSpeed = 5, startSize = 1, startRotation, gravityModifier; public MinMaxGradient startColor = Color.white;
-            public ParticleSystemSimulationSpace simulationSpace; public int maxParticles = 1000; public ParticleSystemScalingMode scalingMode;
-            public bool startRotation3D, startSize3D;
+            public ParticleSystemSimulationSpace simulationSpace; public int maxParticles = 1000;
         }
         public sealed class EmissionModule { public bool enabled = true; public MinMaxCurve rateOverTime = 10, rateOverDistance; internal Burst[] bursts = new Burst[0]; public int burstCount => bursts.Length; public void SetBursts(Burst[] b) { bursts = (Burst[])b.Clone(); } public void SetBursts(Burst[] b, int count) { bursts = new Burst[count]; Array.Copy(b, bursts, count); } public Burst GetBurst(int i) => bursts[i]; }
         public sealed class ShapeModule { public bool enabled = true; public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone; public float angle = 25, radius = 1, arc = 360, radiusThickness = 1, randomDirectionAmount; public Vector3 scale = Vector3.one, position, rotation; }
@@ -274,7 +240,6 @@ namespace UnityEngine
         public sealed class SizeOverLifetimeModule { public bool enabled; public MinMaxCurve size = 1; }
         public sealed class ColorOverLifetimeModule { public bool enabled; public MinMaxGradient color = Color.white; }
         public sealed class RotationOverLifetimeModule { public bool enabled; public MinMaxCurve z, x, y; }
-        public sealed class VelocityOverLifetimeModule { public bool enabled; public MinMaxCurve x, y, z; public ParticleSystemSimulationSpace space; }
         public MainModule main { get; } = new MainModule();
         public EmissionModule emission { get; } = new EmissionModule();
         public ShapeModule shape { get; } = new ShapeModule();
@@ -282,32 +247,21 @@ namespace UnityEngine
         public SizeOverLifetimeModule sizeOverLifetime { get; } = new SizeOverLifetimeModule();
         public ColorOverLifetimeModule colorOverLifetime { get; } = new ColorOverLifetimeModule();
         public RotationOverLifetimeModule rotationOverLifetime { get; } = new RotationOverLifetimeModule();
-        public VelocityOverLifetimeModule velocityOverLifetime { get; } = new VelocityOverLifetimeModule();
         [NonSerialized] bool playing; [NonSerialized] float playedAt; [NonSerialized] int emitted;
         public int particleCount => emitted;
         public bool isPlaying => playing && gameObject.activeInHierarchy && (main.loop || Time.time - playedAt < main.duration + Lifetime(main.startLifetime));
-        public bool isEmitting => isPlaying;
-        public bool isStopped => !isPlaying;
-        public float time => Time.time - playedAt;
         static float Lifetime(MinMaxCurve c) => c.mode == ParticleSystemCurveMode.Curve ? c.curveMultiplier : c.constantMax;
         public void Play() => Play(true);
         public void Play(bool withChildren) { playing = true; playedAt = Time.time; if (withChildren) foreach (ParticleSystem p in GetComponentsInChildren<ParticleSystem>()) if (p != this) p.Play(false); }
         public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior behavior) { playing = false; if (behavior == ParticleSystemStopBehavior.StopEmittingAndClear) emitted = 0; }
-        public void Clear() { emitted = 0; }
         public void Emit(int count) { emitted += count; }
         public void Emit(EmitParams p, int count) { emitted += count; }
         public void Simulate(float t) => Simulate(t, true, true);
         public void Simulate(float t, bool withChildren, bool restart) { playedAt = Time.time - t; }
         public void Simulate(float t, bool withChildren, bool restart, bool fixedTimeStep) => Simulate(t, withChildren, restart);
-        public void Pause() { playing = false; }
     }
 }
 
-namespace UnityEngine.Rendering
-{
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum AmbientMode { Skybox, Trilight, Flat = 3, Custom = 4 }
-    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
-    public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
-}
+// The plugin imports this namespace; one of its types keeps it present.
+namespace UnityEngine.Rendering { public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly } }

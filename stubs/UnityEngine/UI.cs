@@ -52,7 +52,6 @@ namespace UnityEngine
             corners[0] = TransformPoint(new Vector3(r.xMin, r.yMin, 0)); corners[1] = TransformPoint(new Vector3(r.xMin, r.yMax, 0));
             corners[2] = TransformPoint(new Vector3(r.xMax, r.yMax, 0)); corners[3] = TransformPoint(new Vector3(r.xMax, r.yMin, 0));
         }
-        public void SetSizeWithCurrentAnchors(int axis, float size) { if (axis == 0) m_SizeDelta.x = size; else m_SizeDelta.y = size; }
     }
 
     public static class RectTransformUtility
@@ -62,26 +61,23 @@ namespace UnityEngine
 
     public sealed class Canvas : Behaviour
     {
-        public RenderMode renderMode; public int sortingOrder; public Camera worldCamera; public bool overrideSorting, pixelPerfect; public float planeDistance = 100;
+        public RenderMode renderMode; public int sortingOrder; public Camera worldCamera;
         [NonSerialized] float m_ScaleFactor = 1;
         public float scaleFactor
         {
             get { CanvasScaler s = GetComponent<CanvasScaler>(); return s && s.enabled && renderMode != RenderMode.WorldSpace ? s.ScaleFor(Screen.width, Screen.height) : m_ScaleFactor; }
             set { m_ScaleFactor = value; }
         }
-        public bool isRootCanvas => !(transform.parent && transform.parent.GetComponentInParent<Canvas>(true));
     }
 
     public sealed class CanvasGroup : Behaviour { public float alpha = 1; public bool interactable = true, blocksRaycasts = true, ignoreParentGroups; }
 
     public sealed class CanvasRenderer : Component
     {
-        public bool cull; [NonSerialized] float alpha = 1;
-        public void SetAlpha(float a) { alpha = a; }
-        public float GetAlpha() => alpha;
+        public bool cull;
         public float GetInheritedAlpha()
         {
-            float a = alpha;
+            float a = 1;
             for (Transform t = transform; t; t = t.parent)
             {
                 CanvasGroup g = t.GetComponent<CanvasGroup>(); if (g && g.enabled) { a *= g.alpha; if (g.ignoreParentGroups) break; }
@@ -90,8 +86,6 @@ namespace UnityEngine
         }
     }
 
-    public class Font : Object { }
-    public class Sprite : Object { }
 }
 
 namespace UnityEngine.EventSystems { public class UIBehaviour : MonoBehaviour { } }
@@ -125,31 +119,24 @@ namespace UnityEngine.UI
         public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>();
         public RectTransform rectTransform => transform as RectTransform;
     }
-    public class MaskableGraphic : Graphic { public bool maskable = true; }
-    public class Image : MaskableGraphic { public Sprite sprite; public bool preserveAspect; }
-    public class Text : MaskableGraphic { public string text = ""; public Font font; public int fontSize = 14; public TextAnchor alignment; public bool supportRichText = true; }
-    public class Outline : Behaviour { public Color effectColor; public Vector2 effectDistance; }
+    public class MaskableGraphic : Graphic { }
+    public class Image : MaskableGraphic { }
+    public class Text : MaskableGraphic { public string text = ""; }
 }
-
-namespace UnityEngine { public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight } }
 
 namespace TMPro
 {
     using UnityEngine;
     public enum TextAlignmentOptions { TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516, BottomLeft = 1025, Bottom = 1026, BottomRight = 1028, Midline = 4610, Justified = 520 }
-    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate }
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, UpperCase = 16 }
     public class TMP_FontAsset : ScriptableObject { }
 
     /// <summary>Text extents come from the visible characters: each glyph half as wide as the font size, one line tall.</summary>
     public abstract class TMP_Text : UnityEngine.UI.MaskableGraphic
     {
         public string m_text = ""; public TMP_FontAsset font; public float fontSize = 36; public TextAlignmentOptions alignment = TextAlignmentOptions.TopLeft;
-        public int maxVisibleCharacters = 99999; public Color outlineColor = Color.black; public float outlineWidth; public bool enableWordWrapping = true, richText = true, enableAutoSizing;
-        public TextOverflowModes overflowMode; public FontStyles fontStyle; public float characterSpacing, lineSpacing;
+        public int maxVisibleCharacters = 99999; public Color outlineColor = Color.black; public float outlineWidth; public bool enableWordWrapping = true, richText = true;
         public virtual string text { get { return m_text; } set { m_text = value ?? ""; } }
         public float alpha { get { return color.a; } set { Color c = color; c.a = value; color = c; } }
-        public Color faceColor { get { return color; } set { color = value; } }
         internal abstract float Unit { get; }
         public int VisibleCount => Math.Min(m_text.Length, Math.Max(0, maxVisibleCharacters));
         public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) { }
@@ -164,10 +151,9 @@ namespace TMPro
                 return new Bounds(new Vector3(x, y, 0), new Vector3(w, h, 0));
             }
         }
-        public Vector2 GetPreferredValues() { Bounds b = textBounds; return new Vector2(b.size.x, b.size.y); }
     }
     public class TextMeshProUGUI : TMP_Text { internal override float Unit => 1f; }
-    public class TextMeshPro : TMP_Text { internal override float Unit => 0.1f; public int sortingOrder; }
+    public class TextMeshPro : TMP_Text { internal override float Unit => 0.1f; }
 }
 
 namespace UnityEngine.InputSystem
