@@ -9,7 +9,6 @@ namespace Fenrolio.Tests
 {
     public class CelebrationTests
     {
-        static AudioSource Radio => Object.FindObjectOfType<ShopRadio>().GetComponent<AudioSource>();
         static Light[] Lamps => Object.FindObjectsOfType<Light>().Where(l => l.name == "Shop Lamp").ToArray();
         static MeshRenderer Wall => Object.FindObjectsOfType<MeshRenderer>().First(r => r.name == "Shop Back Wall");
         static bool Playing(string name) => Object.FindObjectsOfType<ParticleSystem>().Any(p => p.name == name && p.isPlaying);
@@ -26,11 +25,11 @@ namespace Fenrolio.Tests
                 Assert.Contains(s.Log, l => l.StartsWith("[Audio] Fenrolio celebration audio plays gratitude_sax"));
                 Assert.True(Playing("Confetti burst"));
                 Assert.True((bool)Session.Member(s.Npc.GetComponent("NPCDriver"), "CelebrationLocked"));
-                Assert.Equal(0.15f, Radio.volume, 3);
+                Assert.Equal(0.15f, Session.Radio.volume, 3);
                 s.Game.Shoot(); s.Game.Wait(0.5f);
                 Assert.False(s.Logged("hit accepted"));
                 s.Game.Wait(8);
-                Assert.Equal(0.6f, Radio.volume, 3);
+                Assert.Equal(0.6f, Session.Radio.volume, 3);
                 Assert.False((bool)Session.Member(s.Npc.GetComponent("NPCDriver"), "CelebrationLocked"));
             }
         }
@@ -117,9 +116,9 @@ namespace Fenrolio.Tests
             using (var s = new Session())
             {
                 s.Game.Play(new[] { "newgame", "shop", "wait", "4", "checkout", "250000", "wait", "8" });
-                Assert.Equal(0.15f, Radio.volume, 3);
-                Radio.volume = 0.9f; s.Call("RestoreRadioVolume");
-                Assert.Equal(0.9f, Radio.volume, 3);
+                Assert.Equal(0.15f, Session.Radio.volume, 3);
+                Session.Radio.volume = 0.9f; s.Call("RestoreRadioVolume");
+                Assert.Equal(0.9f, Session.Radio.volume, 3);
             }
         }
     }

@@ -15,7 +15,6 @@ namespace Fenrolio.Tests
             for (int i = 0; i < times; i++) { foreach (var a in who) a.isCrouching = true; s.Game.Wait(seconds / 2); foreach (var a in who) a.isCrouching = false; s.Game.Wait(seconds / 2); }
         }
         static double GroupAt(Session s) => (double)Session.Member(s.Npc.GetComponent("NPCDriver"), "GroupDanceAt");
-        static AudioSource Radio => Object.FindObjectOfType<ShopRadio>().GetComponent<AudioSource>();
 
         [Fact]
         public void TwoPlayersCrouchingFiveTimesStartAGroupDance()
@@ -26,9 +25,9 @@ namespace Fenrolio.Tests
                 Assert.True(s.Logged("Fenrolio group dance: 2 players completed five crouches within eight seconds."));
                 Assert.Equal((string)s.Field("applied") + "#" + GroupAt(s).ToString("R", System.Globalization.CultureInfo.InvariantCulture), PhotonNetwork.CurrentRoom.CustomProperties[s.Const("GroupKey")]);
                 Assert.Contains(s.Log, l => l.StartsWith("[Audio] Fenrolio goofy dance soundtrack plays group_music"));
-                Assert.Equal(0.15f, Radio.volume, 3);
+                Assert.Equal(0.15f, Session.Radio.volume, 3);
                 s.Game.Wait(13);
-                Assert.Equal(0.6f, Radio.volume, 3);
+                Assert.Equal(0.6f, Session.Radio.volume, 3);
                 Crouches(s, 6, 0.6f, Avatar(2), Avatar(3));
                 Assert.Equal(1, s.Count("Fenrolio group dance:"));
             }

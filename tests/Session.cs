@@ -39,6 +39,7 @@ namespace Fenrolio.Tests
         public object Const(string name) => Plugin.GetType().GetField(name, All).GetRawConstantValue();
         public object Call(string name, params object[] args) => Plugin.GetType().GetMethod(name, All).Invoke(Plugin, args);
         public static object Member(object o, string name) { Type t = o.GetType(); FieldInfo f = t.GetField(name, All); return f != null ? f.GetValue(o) : t.GetProperty(name, All).GetValue(o); }
+        public static AudioSource Radio => UnityEngine.Object.FindObjectOfType<ShopRadio>().GetComponent<AudioSource>();
         public GameObject Npc => UnityEngine.Object.FindObjectsOfType<Transform>().Select(t => t.gameObject).FirstOrDefault(g => g.name == "Fenrolio");
         public static void Config(string root, string text) { string dir = Path.Combine(root, "BepInEx", "config"); Directory.CreateDirectory(dir); File.WriteAllText(Path.Combine(dir, "solralio.fenrolio.cfg"), text); }
         public void Dispose()

@@ -11,7 +11,6 @@ namespace Fenrolio.Tests
 {
     public class ShopTests
     {
-        static void Config(string root, string text) => Session.Config(root, text);
         static bool Parse(Session s, string raw, out object state)
         { var args = new object[] { raw, null }; bool ok = (bool)s.PluginType("State").GetMethod("Parse").Invoke(null, args); state = args[1]; return ok; }
         static string Encode(object state) => (string)state.GetType().GetMethod("Encode").Invoke(state, null);
@@ -44,7 +43,7 @@ namespace Fenrolio.Tests
         [Fact]
         public void DisabledSettingSpawnsNothing()
         {
-            using (var s = new Session(root => Config(root, "[NPC]\nEnabled = false\n")))
+            using (var s = new Session(root => Session.Config(root, "[NPC]\nEnabled = false\n")))
             {
                 s.Game.Shop(); s.Game.Wait(4);
                 Assert.Null(s.Npc);

@@ -14,7 +14,6 @@ namespace Fenrolio.Tests
         static double Elapsed(Session s) => (double)Driver(s).GetType().GetProperty("VisitElapsed").GetValue(Driver(s));
         static void WaitUntilVisit(Session s, double at) { while (Elapsed(s) < at) s.Game.Wait(0.02f); }
         static object Member(object o, string name) => Session.Member(o, name);
-        static void Config(string root, string text) => Session.Config(root, text);
 
         [Fact]
         public void VisitGreetsWithWaveAndLineThenDances()
@@ -36,7 +35,7 @@ namespace Fenrolio.Tests
         [Fact]
         public void DisabledDanceAndVoiceKeepRestAndSilence()
         {
-            using (var s = new Session(root => Config(root, "[NPC]\nDance Animation = false\n[Voice]\nEnabled = false\n")))
+            using (var s = new Session(root => Session.Config(root, "[NPC]\nDance Animation = false\n[Voice]\nEnabled = false\n")))
             {
                 s.Game.Shop(); s.Game.Wait(4);
                 WaitUntilVisit(s, 12);

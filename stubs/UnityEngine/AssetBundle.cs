@@ -63,7 +63,7 @@ namespace UnityEngine
                     Transform node = root.transform.Find(f[1]);
                     var mesh = new Mesh { name = node.name + " mesh", bounds = new Bounds(new Vector3(F(f[2]), F(f[3]), F(f[4])), new Vector3(F(f[5]), F(f[6]), F(f[7]))) };
                     var corners = new Vector3[8];
-                    for (int i = 0; i < 8; i++) corners[i] = mesh.bounds.center + Vector3.Scale(mesh.bounds.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
+                    for (int i = 0; i < 8; i++) corners[i] = mesh.bounds.Corner(i);
                     mesh.vertices = corners;
                     foreach (string shape in f[8].Split(',')) mesh.AddBlendShapeFrame(shape, 100, null, null, null);
                     node.gameObject.AddComponent<SkinnedMeshRenderer>().sharedMesh = mesh;

@@ -27,15 +27,7 @@ namespace UnityEngine
         internal abstract Vector3 LocalClosest(Vector3 p);
         internal abstract Bounds LocalBounds { get; }
         internal bool Usable => enabled && !destroyed && gameObject.activeInHierarchy && gameObject.scene.isLoaded;
-        public Bounds bounds
-        {
-            get
-            {
-                Bounds l = LocalBounds; Bounds r = new Bounds(transform.TransformPoint(l.center), Vector3.zero);
-                for (int i = 0; i < 8; i++) r.Encapsulate(transform.TransformPoint(l.center + Vector3.Scale(l.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
-                return r;
-            }
-        }
+        public Bounds bounds => transform.WorldBounds(LocalBounds);
         public bool Raycast(Ray ray, out RaycastHit hit, float maxDistance)
         {
             hit = default(RaycastHit);

@@ -104,15 +104,7 @@ namespace UnityEngine
         public Material material { get { if (sharedMaterials.Length > 0 && sharedMaterials[0]) sharedMaterials[0] = new Material(sharedMaterials[0]); return sharedMaterial; } set { sharedMaterial = value; } }
         internal virtual Bounds LocalBoundsOf() { MeshFilter f = GetComponent<MeshFilter>(); return f && f.sharedMesh ? f.sharedMesh.bounds : new Bounds(); }
         public Bounds localBounds { get { return LocalBoundsOf(); } set { } }
-        public Bounds bounds
-        {
-            get
-            {
-                Bounds l = LocalBoundsOf(); Bounds r = new Bounds(transform.TransformPoint(l.center), Vector3.zero);
-                for (int i = 0; i < 8; i++) r.Encapsulate(transform.TransformPoint(l.center + Vector3.Scale(l.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
-                return r;
-            }
-        }
+        public Bounds bounds => transform.WorldBounds(LocalBoundsOf());
         public bool HasPropertyBlock() => blocks.ContainsKey(-1);
         public void GetPropertyBlock(MaterialPropertyBlock into) => GetPropertyBlock(into, -1);
         public void SetPropertyBlock(MaterialPropertyBlock b) => SetPropertyBlock(b, -1);
