@@ -600,8 +600,8 @@ namespace PelbeTo
 
         private void RestoreRoom()
         {
-            // This runs only once, although OnDisable and OnDestroy both call it. A lamp is reset
-            // only if it still holds the value last written.
+            // This runs once per activation, although OnDisable and OnDestroy both call it;
+            // OnEnable rearms it. A lamp is reset only if it still holds the value last written.
             if (restored) return;
             restored = true;
             foreach (KeyValuePair<Light, Lamp> item in lamps)
@@ -610,6 +610,8 @@ namespace PelbeTo
             RestoreSurfaces();
             if (!ambientReleased) RestoreAmbient();
         }
+
+        private void OnEnable() { restored = false; }
 
         private void OnDisable() { RestoreRoom(); }
 

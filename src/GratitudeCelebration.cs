@@ -96,7 +96,7 @@ namespace PelbeTo
             catch (Exception e) { Debug.LogWarning("Fenrolio gratitude celebration: " + e.Message); }
             // Normal effects stay at least 6.5s so their particles can finish even when started
             // late.
-            Destroy(gameObject, maximum ? Mathf.Max(.1f, 63f - age) : Mathf.Max(6.5f, 10 - age));
+            Destroy(gameObject, maximum ? Mathf.Max(.1f, 67f - age) : Mathf.Max(6.5f, 10 - age));
         }
         void MakeConfetti(Color color, bool rain, float duration, int burst, float age)
         {

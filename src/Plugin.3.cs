@@ -298,7 +298,7 @@ namespace PelbeTo {
                 if (font) {
                     tag = new GameObject("Fenrolio Nameplate");
                     tag.transform.SetParent(npc.transform, false);
-                    tag.transform.localPosition = new Vector3(0,RightOffset,0);
+                    tag.transform.localPosition = new Vector3(0,1.28f,0);
                     tag.transform.localScale = Vector3.one*.12f;
                     nameText = tag.AddComponent<TextMeshPro>();
                     nameText.font=font; nameText.text="Fenrolio"; nameText.fontSize=3.1f;

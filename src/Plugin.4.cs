@@ -358,9 +358,9 @@ namespace PelbeTo {
         // A weak pursuit state counts only with a target not taken from plain vision.
         if (chase && WeakGuardianState(type, state)) {
           Component owner = GuardianTarget(enemy, out string visionSource);
-          // This string must match the source set for the vision fallback in GuardianTarget, or
-          // weak states would also accept plain-vision targets.
-          chase = owner && visionSource != "EnemyVision.onVisionTriggeredPlayer";
+          // These strings must match the sources of a fresh plain-vision threat and of the vision
+          // fallback in GuardianTarget, or weak states would also accept plain-vision targets.
+          chase = owner && visionSource != "native-vision" && visionSource != "EnemyVision.onVisionTriggeredPlayer";
         }
         // An approaching EnemyShadow counts as pursuit while the enemy itself is
         // active and a reachable player is in view.

@@ -48,7 +48,9 @@ namespace Fenrolio.Tests
                 var block = new MaterialPropertyBlock(); Wall.GetPropertyBlock(block, 0);
                 Assert.True(block.GetColor("_Color").r < 0.5f);
                 Lamps[0].intensity = 2f;
-                s.Game.Wait(60);
+                GameObject npc = s.Npc; npc.SetActive(false); npc.SetActive(true); s.Game.Wait(2);
+                Assert.All(Lamps, l => Assert.True(l.intensity < 0.2f));
+                s.Game.Wait(58);
                 Assert.Contains(s.Log, l => l.StartsWith("[Audio] Fenrolio celebration audio plays finale_pop"));
                 Assert.True(Playing("Finale cannon"));
                 s.Game.Wait(8);

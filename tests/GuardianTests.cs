@@ -117,7 +117,9 @@ namespace Fenrolio.Tests
                 Enemy enemy = s.Game.SpawnEnemy("Enemy - Gnome", new Vector3(3, 0, 3)); PlayerAvatar avatar = s.Game.Player.GetComponent<PlayerAvatar>();
                 enemy.gameObject.AddComponent<EnemyGnome>();
                 Func<bool> chasing = () => { var args = new object[] { enemy, null }; return (bool)s.Plugin.GetType().GetMethod("GuardianChasing", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(s.Plugin, args); };
-                enemy.Vision.VisionTrigger(1, avatar); s.Game.Wait(2);
+                enemy.Vision.VisionTrigger(1, avatar);
+                Assert.False(chasing());
+                s.Game.Wait(2);
                 Assert.False(chasing());
                 enemy.TargetPlayerAvatar = avatar;
                 Assert.True(chasing());

@@ -85,6 +85,7 @@ namespace Fenrolio.Tests
             {
                 s.Game.Shop(); s.Game.Wait(4);
                 GameObject plate = ((Component)s.Field("nameText")).gameObject;
+                Assert.Equal(1.28f, plate.transform.localPosition.y, 3);
                 Transform cam = s.Game.Camera.transform;
                 Func<Vector3, Vector3, bool> seen = (from, aim) =>
                 {
