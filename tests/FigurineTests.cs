@@ -9,7 +9,7 @@ namespace Fenrolio.Tests
         static LevelValuables Generic => LevelValuables.All[0];
         static GameObject Prefab(string name) => Generic.valuables.FirstOrDefault(v => v && v.name == name);
         static ValuableObject Spawned(Session s, string name) => s.Game.Valuables.First(v => v.name.StartsWith(name));
-        static void Retry(Session s) { foreach (string f in new[] { "valuableRegistered", "valuableFailed" }) s.Plugin.GetType().GetField(f, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(s.Plugin, false); }
+        static void Retry(Session s) { foreach (string f in new[] { "valuableRegistered", "valuableFailed" }) s.Set(f, false); }
 
         [Fact]
         public void FigurineIsRegisteredAsAFiveThousandDollarTrophyThatFitsItsCollider()

@@ -80,9 +80,8 @@ namespace Fenrolio.Tests
         {
             using (var s = new Session())
             {
-                var chance = s.Plugin.GetType().GetMethod("ChanceFor", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
                 foreach (var (spent, expect) in new (long, int)[] { (0, 0), (199999, 0), (200000, 10), (299999, 10), (300000, 12), (1100000, 28), (1200000, 30), (long.MaxValue, 30) })
-                    Assert.Equal(expect, (int)chance.Invoke(null, new object[] { spent }));
+                    Assert.Equal(expect, (int)s.Call("ChanceFor", spent));
                 Assert.Equal(long.MaxValue, (long)s.Call("AddSpending", long.MaxValue - 5, 10L));
                 Assert.Equal(15L, (long)s.Call("AddSpending", 5L, 10L));
                 foreach (string bad in new[] { "", ".", "..", "a/b", "../x", "/abs", null }) Assert.Null(s.Call("GratitudePath", bad));

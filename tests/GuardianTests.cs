@@ -22,7 +22,7 @@ namespace Fenrolio.Tests
         {
             var s = new Session(config == null ? null : root => Session.Config(root, config));
             s.Game.Play(new[] { "newgame", "shop", "wait", "4", "checkout", spend, "wait", "2", "level", "wait", "2" });
-            s.Plugin.GetType().GetField("guardianRandom", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(s.Plugin, new FixedRandom(roll));
+            s.Set("guardianRandom", new FixedRandom(roll));
             return s;
         }
         static FixedRandom Dice(Session s) => (FixedRandom)s.Field("guardianRandom");
@@ -116,7 +116,7 @@ namespace Fenrolio.Tests
             {
                 Enemy enemy = s.Game.SpawnEnemy("Enemy - Gnome", new Vector3(3, 0, 3)); PlayerAvatar avatar = s.Game.Player.GetComponent<PlayerAvatar>();
                 enemy.gameObject.AddComponent<EnemyGnome>();
-                Func<bool> chasing = () => { var args = new object[] { enemy, null }; return (bool)s.Plugin.GetType().GetMethod("GuardianChasing", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(s.Plugin, args); };
+                Func<bool> chasing = () => (bool)s.Call("GuardianChasing", enemy, null);
                 enemy.Vision.VisionTrigger(1, avatar);
                 Assert.False(chasing());
                 s.Game.Wait(2);
@@ -149,7 +149,7 @@ namespace Fenrolio.Tests
             {
                 s.Game.Play(new[] { "room", "level", "wait", "1" });
                 var rescued = new GameObject("Other Player").AddComponent<PhotonView>(); rescued.ViewID = 77; rescued.Owner = PhotonNetwork.CurrentRoom.Players[2];
-                s.Plugin.GetType().GetField("guardianLastId", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(s.Plugin, "id0");
+                s.Set("guardianLastId", "id0");
                 s.Call("PublishRescueNotice", 77);
                 Assert.Equal(183, PhotonNetwork.SentEvents.Last().Code);
                 Assert.Equal(new[] { 2 }, PhotonNetwork.SentOptions.Last().TargetActors);

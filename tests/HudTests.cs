@@ -26,7 +26,7 @@ namespace Fenrolio.Tests
                 Assert.DoesNotContain(panel, p => stats.Any(b => b.Overlaps(p)));
                 foreach (var (spent, chance, next) in new[] { (250000L, "10% SAVIOR CHANCE", "NEXT PERK IN $50,000"), (1200000L, "30% SAVIOR CHANCE", "MAXIMUM GRATITUDE") })
                 {
-                    s.Plugin.GetType().GetField("gratitudeSpent", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(s.Plugin, spent);
+                    s.Set("gratitudeSpent", spent);
                     s.Game.Wait(0.1f);
                     Assert.Contains(chance, Texts()); Assert.Contains(next, Texts());
                 }

@@ -36,6 +36,7 @@ namespace Fenrolio.Tests
         public int Count(string part) => Log.Count(l => l.Contains(part));
         const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
         public object Field(string name) { var f = Plugin.GetType().GetField(name, All); return f != null ? f.GetValue(Plugin) : Plugin.GetType().GetProperty(name, All).GetValue(Plugin); }
+        public void Set(string name, object value) => Plugin.GetType().GetField(name, All).SetValue(Plugin, value);
         public object Const(string name) => Plugin.GetType().GetField(name, All).GetRawConstantValue();
         public object Call(string name, params object[] args) => Plugin.GetType().GetMethod(name, All).Invoke(Plugin, args);
         public static object Member(object o, string name) { Type t = o.GetType(); FieldInfo f = t.GetField(name, All); return f != null ? f.GetValue(o) : t.GetProperty(name, All).GetValue(o); }
