@@ -120,7 +120,7 @@ namespace PelbeTo
                     if (!ringMaterial) ringMaterial = new Material(shader);
                     ring.material = ringMaterial;
                     ring.useWorldSpace = false; ring.loop = true; ring.positionCount = 96;
-                    ring.startWidth = DropDuration; ring.endWidth = DropDuration; // overwritten in Update
+                    ring.startWidth = 0.32f; ring.endWidth = 0.32f; // overwritten in Update
                     particleTexture = new Texture2D(32, 32, TextureFormat.RGBA32, false);
                     var pixels = new Color[32 * 32];
                     for (int y = 0; y < 32; y++) for (int x = 0; x < 32; x++)

@@ -384,7 +384,7 @@ namespace PelbeTo
                 ApplyDancePose(guardianDance, dt, w); ApplyAppreciation(t, w); return;
             }
             float rt = t - guardianRunAt;
-            if (rt < 1.05f) {
+            if (rt < GuardianActor.RunDuration) {
                 // Running steps cycle three times a second for 1.05 s.
                 float phase = rt * Mathf.PI * 2 * 3, beat = Mathf.Sin(phase);
                 OffsetPose(danceBody, new Vector3(14, 0, 3 * beat), new Vector3(0, -.04f + .025f * Mathf.Abs(beat), 0), 1);
@@ -397,8 +397,8 @@ namespace PelbeTo
             else {
                 // The turn takes .28 s, then the crouch builds over .36 s. Legs are posed only
                 // before the crouch.
-                float turn = Mathf.Clamp01((rt - 1.05f) / .28f);
-                float crouch = Mathf.SmoothStep(0, 1, Mathf.Clamp01((rt - 1.05f - .28f) / .36f));
+                float turn = Mathf.Clamp01((rt - GuardianActor.RunDuration) / GuardianActor.StumbleDuration);
+                float crouch = Mathf.SmoothStep(0, 1, Mathf.Clamp01((rt - GuardianActor.RunDuration - GuardianActor.StumbleDuration) / GuardianActor.FallDuration));
                 float jump = Mathf.Sin(turn * Mathf.PI);
                 OffsetPose(upperR, new Vector3(-65 * (1 - crouch), 0, Side(upperR) * (30 + 35 * jump + 20 * crouch)), Vector3.zero, 1);
                 OffsetPose(upperL, new Vector3(-60 * (1 - crouch), 0, Side(upperL) * (35 + 30 * jump + 20 * crouch)), Vector3.zero, 1);
@@ -480,7 +480,7 @@ namespace PelbeTo
             // 123, so index 1. The key embeds HitAt in round-trip form, so each hit is a distinct
             // speech event.
             if (hit >= 0 && hit < HitReactionDuration)
-                return Cue(ShopActivity.Hit, hit, HitReactionDuration, hurtLines.Length == 0 ? -1 : hurtLines[(int)(Math.Floor(HitAt * DanceStart) % hurtLines.Length)],
+                return Cue(ShopActivity.Hit, hit, HitReactionDuration, hurtLines.Length == 0 ? -1 : hurtLines[(int)(Math.Floor(HitAt * 10) % hurtLines.Length)],
                     "hit:" + HitAt.ToString("R", CultureInfo.InvariantCulture));
             double latestPurchase = 0;
             foreach (double when in purchaseWaves) {
@@ -1037,7 +1037,7 @@ namespace PelbeTo
             // A newer/longer celebration replaces the active one, including its lights.
             if (maxDance || maximum || gratitudeFestival) CancelGratitudeDance();
             // The maximum routine runs 68.5 s, the short one 5.8 s.
-            gratitudeDanceAt = at; maxDance = maximum; gratitudeDanceDuration = maximum ? 68.5f : 5.8f;
+            gratitudeDanceAt = at; maxDance = maximum; gratitudeDanceDuration = maximum ? FestivalLights.ShowDuration : 5.8f;
             SilenceShopVoice();
             finaleQuality = quality;
             finaleEmitted = false;
@@ -1045,7 +1045,7 @@ namespace PelbeTo
             float age = (float)Math.Max(0, Plugin.Elapsed(Plugin.Clock, at));
             gratitudeConfetti = GratitudeCelebration.Spawn(gameObject, Volume, age, maximum, quality);
             // Lights are spawned only when joining before 65 s.
-            if (maximum && effects && age < 65f) gratitudeFestival = FestivalLights.Spawn(gameObject, at, quality, strobes);
+            if (maximum && effects && age < FestivalLights.LightsEnd) gratitudeFestival = FestivalLights.Spawn(gameObject, at, quality, strobes);
         }
 
         private bool ApplyGratitudeDance()
@@ -1054,10 +1054,10 @@ namespace PelbeTo
             float t = (float)Plugin.Elapsed(Plugin.Clock, gratitudeDanceAt);
             if (maxDance) {
                 // The first 63 s are the concert dance; the rest is the finale.
-                if (t < 63) {
-                    ApplyFestivalDance(t, 63, true, t); return true;
+                if (t < FestivalLights.ConcertDuration) {
+                    ApplyFestivalDance(t, FestivalLights.ConcertDuration, true, t); return true;
                 }
-                float arrive = t - 63.4f;
+                float arrive = t - FestivalLights.FinaleAt;
                 // The finale confetti fires once, at 63.4 s, and is skipped when more than 5 s
                 // late.
                 if (arrive >= 0 && !finaleEmitted) { finaleEmitted = true; if (arrive < 5) finaleConfetti = GratitudeCelebration.SpawnFinale(gameObject, finaleQuality, arrive); }
@@ -1104,7 +1104,7 @@ namespace PelbeTo
         {
             ConcertPose p = new ConcertPose { Right = 88, Left = 88, ER = -6, EL = -6, Turn = side * 28, Depth = .16f + .08f * b, Spread = .17f };
             switch (kind) {
-                case 0: { float alt = .5f + .5f * Mathf.Sin(beat * WaveBlendSeconds); p.Right = Mathf.Lerp(20, 95, alt); p.Left = Mathf.Lerp(95, 20, alt); p.Turn = 38 * side; p.Depth = .035f + .035f * b; p.Spread = .06f; break; }
+                case 0: { float alt = .5f + .5f * Mathf.Sin(beat * .25f); p.Right = Mathf.Lerp(20, 95, alt); p.Left = Mathf.Lerp(95, 20, alt); p.Turn = 38 * side; p.Depth = .035f + .035f * b; p.Spread = .06f; break; }
                 case 1: p.Right = p.Left = 65 + 25 * s; p.PR = p.PL = -45 + 40 * s; p.ER = p.EL = -22 - 35 * b; p.Turn = 8 * side; p.Depth = .06f + .045f * b; break;
                 case 2: p.Right = 155 + 8 * side; p.Left = 155 - 8 * side; p.PR = p.PL = -12; p.ER = p.EL = -12 - 8 * b; p.Depth = .14f + .1f * b; p.Turn = 10 * side; break;
                 case 3: { float alt = .5f + .5f * Mathf.Sin(beat * .5f); p.Right = Mathf.Lerp(38, 90, alt); p.Left = Mathf.Lerp(90, 38, alt); p.PR = Mathf.Lerp(-65, 0, alt); p.PL = Mathf.Lerp(0, -65, alt); p.ER = Mathf.Lerp(-100, -8, alt); p.EL = Mathf.Lerp(-8, -100, alt); p.Turn = 32 * side; p.Depth = .08f + .06f * b; break; }
@@ -1144,7 +1144,7 @@ namespace PelbeTo
             ConcertPose o = maximum ? ContinuousConcertPose(concertTime, phase, beat, energy, half)
                 : new ConcertPose { Right = 88, Left = 88, ER = -6, EL = -6, Turn = half * 28, Depth = .16f + .08f * energy, Spread = .17f };
             // The body turns a quarter of the head's turn.
-            OffsetPose(danceBody, new Vector3(5, o.Turn * WaveBlendSeconds, 5 * half), new Vector3(.035f * half, legsReady ? -o.Depth : .02f * energy, 0), blend);
+            OffsetPose(danceBody, new Vector3(5, o.Turn * .25f, 5 * half), new Vector3(.035f * half, legsReady ? -o.Depth : .02f * energy, 0), blend);
             OffsetPose(danceHead, new Vector3(-6, o.Turn, 4 * half), Vector3.zero, blend);
             OffsetPose(upperR, new Vector3(o.PR, 0, Side(upperR) * o.Right), Vector3.zero, blend);
             OffsetPose(upperL, new Vector3(o.PL, 0, Side(upperL) * o.Left), Vector3.zero, blend);

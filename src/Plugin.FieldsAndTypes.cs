@@ -84,7 +84,7 @@ public sealed partial class Plugin : BaseUnityPlugin, IOnEventCallback
     /// A Chance of 30 dances for 68.5 s with a 23 s notice. Any other chance dances for 5.8 s and
     /// lasts 12 s when it unlocks, otherwise 8 s.
     /// </summary>
-    private sealed class GratitudeCue{public string Id;public string Scene;public int Visit;public int Chance;public double At;public bool Unlock;public bool DanceStarted;public bool FinaleSoundPlayed;public NPCDriver DanceDriver;public float DanceDuration{get{return Chance==30?68.5f:5.8f;}}public float NoticeDuration{get{return Chance==30?23f:(Unlock?12f:8f);}}public float Duration{get{return Chance==30?68.5f:(Unlock?12f:8f);}}}
+    private sealed class GratitudeCue{public string Id;public string Scene;public int Visit;public int Chance;public double At;public bool Unlock;public bool DanceStarted;public bool FinaleSoundPlayed;public NPCDriver DanceDriver;public float DanceDuration{get{return Chance==30?FestivalLights.ShowDuration:5.8f;}}public float NoticeDuration{get{return Chance==30?23f:(Unlock?12f:8f);}}public float Duration{get{return Chance==30?FestivalLights.ShowDuration:(Unlock?12f:8f);}}}
     private sealed class CrouchTrack{public bool Down;public Queue<float> Edges=new Queue<float>();}
 }
 

@@ -290,7 +290,7 @@ namespace PelbeTo
                     // Others only, because the host has already queued it locally. Payload order
                     // must match the seven-slot checks in ReceiveGratitudeCelebration.
                     if (Networked)
-                        PhotonNetwork.RaiseEvent(181, new object[] {
+                        PhotonNetwork.RaiseEvent(GratitudeEvent, new object[] {
                             GratitudeMarker, cue.Id, cue.Scene, cue.Visit, cue.At, cue.Chance, cue.Unlock
                         }, new RaiseEventOptions { Receivers = ReceiverGroup.Others }, SendOptions.SendReliable);
                 }
@@ -328,7 +328,7 @@ namespace PelbeTo
             // Rejects cues starting more than an hour ahead or already past 68.5 s (30%), 12 s
             // (unlock) or 8 s. Chance must be even and within 10–30.
             if (double.IsNaN(at) || double.IsInfinity(at) || at < -3600 ||
-                at >= (chance == 30 ? 68.5f : unlock ? 12f : 8f) || chance < 10 || chance > 30 || chance % 2 != 0) return;
+                at >= (chance == 30 ? FestivalLights.ShowDuration : unlock ? 12f : 8f) || chance < 10 || chance > 30 || chance % 2 != 0) return;
             EnqueueGratitudeCue(new GratitudeCue { Id = (string)data[1], Scene = (string)data[2], Visit = (int)data[3], At = (double)data[4], Chance = chance, Unlock = unlock });
         }
 
@@ -373,7 +373,7 @@ namespace PelbeTo
                         bool unlock = parts[3] == "1";
                         if (chance < 10 || chance > 30 || chance % 2 != 0) continue;
                         double elapsed = Elapsed(Clock, at);
-                        if (elapsed < -3600 || elapsed >= (chance == 30 ? 68.5f : unlock ? 12f : 8f)) continue;
+                        if (elapsed < -3600 || elapsed >= (chance == 30 ? FestivalLights.ShowDuration : unlock ? 12f : 8f)) continue;
                         // Scene and visit are not encoded. The prefix match stands in for them, so
                         // local values are used.
                         if (!gratitudeCueIds.Contains(parts[0])) EnqueueGratitudeCue(new GratitudeCue { Id = parts[0], At = at, Chance = chance, Unlock = unlock, Visit = Visit(), Scene = SceneManager.GetActiveScene().name });
@@ -490,7 +490,7 @@ namespace PelbeTo
             GratitudeCue cue = gratitudeActiveCue;
             if (cue == null || cue.Chance != 30 || cue.FinaleSoundPlayed) return;
             // The finale pop starts 63.4 s into a 30% cue.
-            double elapsed = Elapsed(Clock, cue.At) - 63.4f;
+            double elapsed = Elapsed(Clock, cue.At) - FestivalLights.FinaleAt;
             if (elapsed < 0 || !driver) return;
             // Flagged before the clip checks, so a missing or already-passed finale clip is not
             // retried every frame.

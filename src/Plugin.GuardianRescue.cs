@@ -37,7 +37,7 @@ namespace PelbeTo
             {
                 // A chase only ends after 8 s with no pursuit. Brief losses of the target do not
                 // re-arm the roll for this enemy.
-                float lastPursuit; if (aggroed && guardianLastPursuit.TryGetValue(enemy, out lastPursuit) && now - lastPursuit >= 8f) guardianChases[enemy] = false; return;
+                float lastPursuit; if (aggroed && guardianLastPursuit.TryGetValue(enemy, out lastPursuit) && now - lastPursuit >= GuardianRearmSeconds) guardianChases[enemy] = false; return;
             }
             guardianLastPursuit[enemy] = now;
             // Only the first frame of a new chase goes past here. Later frames of the same chase
@@ -75,7 +75,7 @@ namespace PelbeTo
             double epoch=Clock+(Networked?.18:.01); string id=Guid.NewGuid().ToString("N");
             // With clips shorter than these floors, impact is at 0.32 + 0.45 = 0.77 s and landing
             // at 0.77 + 4 = 4.77 s.
-            float launchSeconds=.32f,
+            float launchSeconds=GuardianActor.DropDuration,
                 impactAt=Mathf.Max(launchSeconds+.45f,dialogue[9]?dialogue[9].length+.05f:0f),
                 landingAt=impactAt+Mathf.Max(4f,dialogue[8]?dialogue[8].length+.05f:0f);
             PhotonView victimView=target?target.GetComponentInParent<PhotonView>():null;
@@ -86,7 +86,7 @@ namespace PelbeTo
             // Spawning failed. The victim is released and the cooldown is not started.
             if(!guardianActor){ guardianVictim=null; return; }
             guardianLast=epoch;
-            if(Networked) PhotonNetwork.RaiseEvent(180,data,new RaiseEventOptions{Receivers=ReceiverGroup.Others},SendOptions.SendReliable);
+            if(Networked) PhotonNetwork.RaiseEvent(GuardianEvent,data,new RaiseEventOptions{Receivers=ReceiverGroup.Others},SendOptions.SendReliable);
             Logger.LogInfo("Fenrolio guardian rescue queued for "+enemy.name+"; view="+enemyViewId+"; targetSource="+targetResult);
         }
         private bool TryStaticGround(Vector3 origin,float distance,float minNormal,Transform enemy,Transform player,out RaycastHit result,bool allowKinematic=false)
@@ -131,12 +131,12 @@ namespace PelbeTo
             // These bounds mirror the sender's rules: launch at least 0.32 s, impact not before
             // launch, and landing at least 4 s after impact, with a small float tolerance. Landing
             // is also capped at 30 s.
-            if(!(launch>=.32f&&impact>=launch&&landing>=impact+3.99f&&landing<=30)) return;
+            if(!(launch>=GuardianActor.DropDuration&&impact>=launch&&landing>=impact+3.99f&&landing<=30)) return;
             double age=Elapsed(Clock,(double)d[4]);
             // Events timed more than 3 s in the future are dropped. So are events already past
             // landing by 3.69 s, repeats of the last id, and events arriving while a rescue is
             // already playing.
-            if(double.IsNaN(age)||age<-3||age>landing+3.69f||(string)d[1]==guardianLastId||guardianActor) return;
+            if(double.IsNaN(age)||age<-3||age>landing+GuardianActor.ExitDuration||(string)d[1]==guardianLastId||guardianActor) return;
             Transform follow=null; int view=(int)d[7];
             PhotonView enemyView=view>0?PhotonView.Find(view):null;
             if(enemyView&&guardianEnemyType!=null){ Component c=enemyView.GetComponentInChildren(guardianEnemyType,true); if(!c) c=enemyView.GetComponentInParent(guardianEnemyType); if(c) follow=c.transform; }
@@ -149,7 +149,7 @@ namespace PelbeTo
             {
                 Vector3 d=(Vector3)data[5],f=(Vector3)data[6];
                 // The actor appears 8 m above the landing point.
-                go=Instantiate(shopPrefab?shopPrefab:prefab,d+Vector3.up*8f,Quaternion.LookRotation(f));
+                go=Instantiate(shopPrefab?shopPrefab:prefab,d+Vector3.up*GuardianActor.DropHeight,Quaternion.LookRotation(f));
                 go.name="Fenrolio Guardian";
                 SceneManager.MoveGameObjectToScene(go,SceneManager.GetActiveScene());
                 go.transform.localScale=Vector3.one*NpcScale;
@@ -160,7 +160,7 @@ pose.Initialize(dialogue,new State{Visit=guardianVisit,Epoch=(double)data[4],Sca
                 pose.SetGuardian((int)data[8],(float)data[9],(float)data[10],(float)data[11]);
                 guardianActor=go.AddComponent<GuardianActor>();
                 guardianActor.Initialize((double)data[4],d,f,follow,pose,GuardianGround,(float)data[9],(float)data[10],(float)data[11]);
-                guardianActor.ParticleQuality=1f;
+                guardianActor.ParticleQuality=ParticleScale;
                 PhotonView victimView=(int)data[12]>0?PhotonView.Find((int)data[12]):null;
                 pose.AppreciationTarget=victimView?victimView.transform:null;
                 if(!Networked&&!pose.AppreciationTarget) pose.AppreciationTarget=NearestFestivalPlayer(d);
@@ -213,7 +213,7 @@ pose.Initialize(dialogue,new State{Visit=guardianVisit,Epoch=(double)data[4],Sca
         }
         private bool GuardianBlast(Vector3 center)
         {
-            var hits=new HashSet<Component>(); float radiusSq=12f*12f;
+            var hits=new HashSet<Component>(); float radiusSq=GuardianActor.BlastRadius*GuardianActor.BlastRadius;
             // The chased enemy is hit even outside the 12 m radius or line of sight.
             if(guardianVictim&&guardianVictim.gameObject.activeInHierarchy) hits.Add(guardianVictim);
             foreach(UnityEngine.Object v in FindObjectsOfType(guardianEnemyType))

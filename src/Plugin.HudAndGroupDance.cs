@@ -223,8 +223,8 @@ void PublishCheckoutNotice(int dollars){
     if(dollars<=0)return;
     ShowSmallNotice("+$"+dollars.ToString("N0",CI)+" GRATITUDE PROGRESS");
     if(!Networked)return;
-    const byte eventCode=182;object[] payload={applied,dollars};
-    PhotonNetwork.RaiseEvent(eventCode,payload,new RaiseEventOptions{Receivers=ReceiverGroup.Others},ExitGames.Client.Photon.SendOptions.SendReliable);
+    object[] payload={applied,dollars};
+    PhotonNetwork.RaiseEvent(CheckoutNoticeEvent,payload,new RaiseEventOptions{Receivers=ReceiverGroup.Others},ExitGames.Client.Photon.SendOptions.SendReliable);
 }
 void ReceiveCheckoutNotice(EventData ev){
     // Only the master client's events are accepted, and the host ignores them.
@@ -238,8 +238,8 @@ void PublishRescueNotice(int playerView){
     // Offline, or when the rescued player is local, the notice is shown directly. Otherwise only
     // that player's owner receives the event.
     if(!Networked||(player&&player.IsMine)){ShowSmallNotice("SAVED BY FENROLIO!");return;}
-    if(player&&player.Owner!=null){const byte eventCode=183;object[] payload={guardianLastId,playerView};
-        PhotonNetwork.RaiseEvent(eventCode,payload,new RaiseEventOptions{TargetActors=new int[]{player.OwnerActorNr}},ExitGames.Client.Photon.SendOptions.SendReliable);}
+    if(player&&player.Owner!=null){object[] payload={guardianLastId,playerView};
+        PhotonNetwork.RaiseEvent(RescueNoticeEvent,payload,new RaiseEventOptions{TargetActors=new int[]{player.OwnerActorNr}},ExitGames.Client.Photon.SendOptions.SendReliable);}
 }
 void ReceiveRescueNotice(EventData ev){
     if(!Networked||Host||!GuardianInLevel()||PhotonNetwork.MasterClient==null||ev.Sender!=PhotonNetwork.MasterClient.ActorNumber)return;

@@ -168,31 +168,30 @@ namespace PelbeTo {
             // client, which decides on the flinch.
             nextHitRequest = Time.unscaledTime + 0.65f;
             if (Host) { AcceptHit(); return; }
-            const byte code = 179;
-            PhotonNetwork.RaiseEvent(code, new object[] { HitMarker, applied },
+            PhotonNetwork.RaiseEvent(HitEvent, new object[] { HitMarker, applied },
                 new RaiseEventOptions { Receivers = ReceiverGroup.MasterClient },
                 ExitGames.Client.Photon.SendOptions.SendReliable);
         }
         public void OnEvent(EventData ev) {
-            if (ev.Code == 183) {
+            if (ev.Code == RescueNoticeEvent) {
                 ReceiveRescueNotice(ev);
                 return;
             }
-            if (ev.Code == 182) {
+            if (ev.Code == CheckoutNoticeEvent) {
                 ReceiveCheckoutNotice(ev);
                 return;
             }
-            if (ev.Code == 181) {
+            if (ev.Code == GratitudeEvent) {
                 ReceiveGratitudeCelebration(ev);
                 return;
             }
-            if (ev.Code == 180) {
+            if (ev.Code == GuardianEvent) {
                 try { OnGuardianEvent(ev); }
                 catch (Exception e) { Logger.LogWarning("Fenrolio guardian event: " + e.Message); }
                 return;
             }
             // Only the host handles hit requests, and only while its shop character exists.
-            if (ev.Code != 179 || !Host || !Networked || !npc || !wasShop) return;
+            if (ev.Code != HitEvent || !Host || !Networked || !npc || !wasShop) return;
             object[] p = ev.CustomData as object[];
             // The payload must be exactly the marker and the current applied state. Requests for
             // an older placement are dropped.
