@@ -435,8 +435,8 @@ namespace PelbeTo
         {
             float beat = TrackBeat(t), whole = Mathf.FloorToInt(beat), position = beat - whole;
             // Every fourth beat in the breakdown, every other beat in the opening, every beat after that.
-            int hits = breakdown ? 4 : phase == 0 ? 2 : 1;
-            if (whole < 0 || ((int)whole % hits) != 0) return 0f;
+            int beatsPerFlash = breakdown ? 4 : phase == 0 ? 2 : 1;
+            if (whole < 0 || ((int)whole % beatsPerFlash) != 0) return 0f;
             // Each flash rises over the first 4.5% of the beat and falls between 17% and 39%. At
             // 153.56 BPM that is about 18 ms up, starting down at 66 ms and dark by 152 ms.
             float up = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(position / 0.045f));
@@ -465,8 +465,8 @@ namespace PelbeTo
                 // This ramps from 0 to 1 over 1.2 s and also drives room dimming, so lamps,
                 // ambient light and surfaces ease down. The room stays dimmed through the finale
                 // until teardown.
-                float performanceRestore = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(t / 1.2f));
-                float roomDim = performanceRestore;
+                float fadeIn = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(t / 1.2f));
+                float roomDim = fadeIn;
                 DimRoom(roomDim);
                 DimSurfaces(roomDim);
                 // The finale path returns here, so lamp rescans stop after 63 s.
@@ -481,20 +481,20 @@ namespace PelbeTo
                 int phase = t < DanceLoop ? 0 : t < 42f ? 1 : 2;
                 bool strobe = strobes != null && strobes.Value;
                 float strobeBoost = strobe ? StrobePulse(t, phase, breakdown) : 0f;
-                float stageRotation = !breakdown ? (phase == 1 ? 0.9f : phase == 0 ? 0.74f : 1f) : 0.4f;
-                float hzBase = !breakdown ? (phase == 1 ? 1.55f : phase == 0 ? 1f : 2f) : 0.55f;
-                Color warm = new Color(1f, 0.74f, 0.15f), purple = new Color(0.77f, 0.22f, 1f), spotlight = new Color(0.1f, 0.86f, 1f), magenta = new Color(1f, 0.2f, 0.72f), stageWhite = new Color(1f, 0.96f, 0.8f), stageNeon = new Color(0.1f, 0.86f, 1f);
+                float phaseGain = !breakdown ? (phase == 1 ? 0.9f : phase == 0 ? 0.74f : 1f) : 0.4f;
+                float spinSpeed = !breakdown ? (phase == 1 ? 1.55f : phase == 0 ? 1f : 2f) : 0.55f;
+                Color warm = new Color(1f, 0.74f, 0.15f), purple = new Color(0.77f, 0.22f, 1f), cyan = new Color(0.1f, 0.86f, 1f), magenta = new Color(1f, 0.2f, 0.72f), stageWhite = new Color(1f, 0.96f, 0.8f), stageNeon = new Color(0.1f, 0.86f, 1f);
                 for (int i = 0; i < lights.Length; i++)
                 {
                     Light l = lights[i];
                     if (!l) continue;
                     float phaseOffset = i * 1.731f;
-                    // Even fixtures turn one way and odd ones the other, at hzBase radians per
+                    // Even fixtures turn one way and odd ones the other, at spinSpeed radians per
                     // second times 1, 1.09, 1.18 or 1.27.
-                    float angle = phaseOffset + (i % 2 == 0 ? 1f : -1f) * t * hzBase * (1f + 0.09f * (i % 4));
+                    float angle = phaseOffset + (i % 2 == 0 ? 1f : -1f) * t * spinSpeed * (1f + 0.09f * (i % 4));
                     angle += Mathf.Sin(t * (1.7f + 0.14f * i) + phaseOffset) * (0.75f + phase * 0.42f);
                     angle += (Mathf.PerlinNoise(phaseOffset, t * 0.72f) - 0.5f) * (1.8f + phase * 0.7f);
-                    Color c = phase == 0 ? (i % 2 == 0 ? warm : stageWhite) : phase == 1 ? (i % 2 == 0 ? magenta : purple) : (i % 3 == 0 ? spotlight : i % 3 == 1 ? magenta : warm);
+                    Color c = phase == 0 ? (i % 2 == 0 ? warm : stageWhite) : phase == 1 ? (i % 2 == 0 ? magenta : purple) : (i % 3 == 0 ? cyan : i % 3 == 1 ? magenta : warm);
                     if (breakdown) c = stageNeon;
                     float radius = (phase == 0 ? 1.7f : phase == 1 ? 2.1f : 2.6f) * Mathf.Lerp(0.55f, 1.35f, Mathf.PerlinNoise(phaseOffset + 12f, t * 0.83f));
                     float height = 0.12f + 1.05f * (0.5f + 0.5f * Mathf.Sin(t * (1.3f + 0.13f * i) + phaseOffset * 2f));
@@ -511,10 +511,10 @@ namespace PelbeTo
                     float strobeGain = strobe ? Mathf.Lerp(0.3f, 1.5f, strobeBoost) : 1f;
                     // Example with pulse 0.5 in phase 2, full fade and no strobe: (1.2 + 1.4) × 1
                     // = 2.6.
-                    l.intensity = (1.2f + 2.8f * pulse) * stageRotation * performanceRestore * fade * strobeGain;
+                    l.intensity = (1.2f + 2.8f * pulse) * phaseGain * fadeIn * fade * strobeGain;
                     l.spotAngle = phase == 2 ? 32f : 26f;
                     float beamGain = strobe ? Mathf.Lerp(0.1f, 1.65f, strobeBoost) : 1f;
-                    float active = Mathf.Clamp01((0.7f + 0.3f * pulse) * stageRotation * fade * performanceRestore * beamGain);
+                    float active = Mathf.Clamp01((0.7f + 0.3f * pulse) * phaseGain * fade * fadeIn * beamGain);
                     LineRenderer beam = beams[i];
                     if (beam)
                     {
@@ -541,7 +541,7 @@ namespace PelbeTo
                     Vector3 d = p - heroLight.transform.position;
                     if (d.sqrMagnitude > 0.001f) heroLight.transform.rotation = Quaternion.LookRotation(d);
                     float strobeGain = strobe ? Mathf.Lerp(0.65f, 1.35f, strobeBoost) : 1f;
-                    heroLight.intensity = (4f + 1.8f * pulse) * performanceRestore * fade * strobeGain;
+                    heroLight.intensity = (4f + 1.8f * pulse) * fadeIn * fade * strobeGain;
                     heroLight.spotAngle = 54f;
                     heroLight.range = 5.5f;
                 }
@@ -549,12 +549,12 @@ namespace PelbeTo
                 {
                     Light wash = stageFill[fi];
                     if (!wash) continue;
-                    wash.color = breakdown ? stageNeon : phase == 0 ? (fi == 0 ? warm : stageWhite) : phase == 1 ? (fi == 0 ? magenta : purple) : (fi == 0 ? spotlight : magenta);
-                    wash.intensity = (0.65f + 0.7f * pulse + (strobe ? 4.4f * strobeBoost : 0f)) * performanceRestore * fade;
+                    wash.color = breakdown ? stageNeon : phase == 0 ? (fi == 0 ? warm : stageWhite) : phase == 1 ? (fi == 0 ? magenta : purple) : (fi == 0 ? cyan : magenta);
+                    wash.intensity = (0.65f + 0.7f * pulse + (strobe ? 4.4f * strobeBoost : 0f)) * fadeIn * fade;
                 }
                 // Haze emission stops at 58 s. With lifetimes of 4 to 5.7 s, the last puffs are
                 // gone by about 63.7 s.
-                if (smoke) { ParticleSystem.EmissionModule e = smoke.emission; e.rateOverTime = t < 58f ? (breakdown ? 10f : phase == 2 ? 26f : 18f) * quality * performanceRestore : 0f; }
+                if (smoke) { ParticleSystem.EmissionModule e = smoke.emission; e.rateOverTime = t < 58f ? (breakdown ? 10f : phase == 2 ? 26f : 18f) * quality * fadeIn : 0f; }
             }
             catch (Exception e) { Debug.LogWarning("Fenrolio concert update: " + e.Message); gameObject.SetActive(false); Destroy(gameObject); }
         }
@@ -564,11 +564,11 @@ namespace PelbeTo
             float local = t - FinaleAt;
             bool strobe = strobes != null && strobes.Value;
             // A clean curtain on the cut, not an extra flicker.
-            float during = strobe ? 0.12f : 0.45f;
+            float rise = strobe ? 0.12f : 0.45f;
             // Between 63 s and FinaleAt everything is dark. The flash rises over 0.12 s with
             // strobes on or 0.45 s without, holds until FinaleAt + 1 s, and is gone by about 64.9
             // s.
-            float arrive = local >= 0f ? Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(local / during)) * (1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((local - 1f) / 0.5f))) : 0f;
+            float arrive = local >= 0f ? Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(local / rise)) * (1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((local - 1f) / 0.5f))) : 0f;
             for (int i = 0; i < lights.Length; i++)
             {
                 Light l = lights[i];

@@ -119,7 +119,7 @@ namespace PelbeTo
                 // The count scales with quality but never drops below one. For example, 48 at
                 // quality 0.5 gives 24.
                 short count = (short)Mathf.Max(1, Mathf.RoundToInt(burst * quality));
-                var earlier = new List<ParticleSystem.Burst>();
+                var bursts = new List<ParticleSystem.Burst>();
                 if (maximum) {
                     float[] times = { 0f, 26f,42f,59f};
                     for (int i = 0; i < times.Length; i++) {
@@ -128,11 +128,11 @@ namespace PelbeTo
                         // 0.2s in the past still fires at time 0, and one at or past the system's
                         // duration is dropped. For example, at age 30 with duration 31, only the
                         // 42 and 59 bursts remain, at 12s and 29s.
-                        if (t >= age - .2f && t - age < duration) earlier.Add(new ParticleSystem.Burst(Mathf.Max(0f, t - age), count));
+                        if (t >= age - .2f && t - age < duration) bursts.Add(new ParticleSystem.Burst(Mathf.Max(0f, t - age), count));
                     }
                     // When every burst time falls outside the window, the default bursts are left
                     // as they are.
-                    if (earlier.Count > 0) emission.SetBursts(earlier.ToArray());
+                    if (bursts.Count > 0) emission.SetBursts(bursts.ToArray());
                 } else emission.SetBursts(new[] { new ParticleSystem.Burst(0,count) });
             }
             var rot=p.rotationOverLifetime;rot.enabled=true;rot.z=new ParticleSystem.MinMaxCurve(-5,5);

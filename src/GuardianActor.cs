@@ -43,14 +43,14 @@ namespace PelbeTo
         public double Age => Plugin.Elapsed(Plugin.Clock, start);
         public float LandingAt { get; private set; }
         public Vector3 ImpactPoint => point;
-        public NPCDriver Pose { get; private set; }
+        public NPCDriver Driver { get; private set; }
 
         public void Initialize(double at, Vector3 p, Vector3 dir, Transform target,
-            NPCDriver pose, Func<Vector3, Transform, Transform, Vector3?> floor, float landing,
+            NPCDriver driver, Func<Vector3, Transform, Transform, Vector3?> floor, float landing,
             float danceAt, float runAt)
         {
             LandingAt = landing; DanceAt = danceAt; RunAt = runAt; Total = runAt + ExitDuration;
-            start = at; point = p; away = dir.normalized; follow = target; Pose = pose; ground = floor;
+            start = at; point = p; away = dir.normalized; follow = target; Driver = driver; ground = floor;
             initialScale = transform.localScale;
             // Only the horizontal offset is kept. The landing spot stays beside the target while
             // ground() supplies the height.
@@ -166,7 +166,7 @@ namespace PelbeTo
                 boom.SetData(samples, 0);
                 var source = effect.AddComponent<AudioSource>();
                 source.spatialBlend = 1f; source.minDistance = 2.5f; source.maxDistance = 18f;
-                source.rolloffMode = AudioRolloffMode.Linear; source.volume = Pose.Volume;
+                source.rolloffMode = AudioRolloffMode.Linear; source.volume = Driver.Volume;
                 source.PlayOneShot(boom);
             }
             catch (Exception e) { Debug.LogWarning("Fenrolio landing FX: " + e.Message); }
@@ -308,11 +308,11 @@ namespace PelbeTo
             if (age < RunAt) { transform.position = point; return; }
 
             float elapsed = age - RunAt;
-            float sprint = Mathf.Clamp01((elapsed - RunDuration) / StumbleDuration);
+            float stumble = Mathf.Clamp01((elapsed - RunDuration) / StumbleDuration);
             float plant = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((elapsed - RunDuration - StumbleDuration) / FallDuration));
             // The run covers 3.6 units per second for RunDuration (3.78 units). The stumble adds
             // up to 0.644 and the fall 0.3, for at most 4.724 in total, capped by runDistance.
-            float d = Mathf.Min(elapsed, RunDuration) * 3.6f + 0.644f * sprint + 0.3f * plant;
+            float d = Mathf.Min(elapsed, RunDuration) * 3.6f + 0.644f * stumble + 0.3f * plant;
             Vector3 root = point + away * Mathf.Min(runDistance, d);
             // Ground hits more than 0.55 above or below the last accepted point are ignored, so
             // the body does not snap onto walls or into drops. After the trip it stays where it
@@ -321,9 +321,9 @@ namespace PelbeTo
                 lastRunPoint = w;
             // Turn the model's own forward to face the run direction.
             Quaternion faceAway = Quaternion.LookRotation(away)
-                * Quaternion.Inverse(Quaternion.LookRotation(Pose.GuardianForward));
+                * Quaternion.Inverse(Quaternion.LookRotation(Driver.GuardianForward));
             // Pitch forward only once the run is over.
-            float pitch = elapsed < RunDuration ? 0f : 15f * sprint + 75f * plant;
+            float pitch = elapsed < RunDuration ? 0f : 15f * stumble + 75f * plant;
             // The pitch axis is horizontal and perpendicular to the run, so the body tips forward
             // along its path.
             transform.rotation = Quaternion.AngleAxis(pitch, Vector3.Cross(Vector3.up, away).normalized) * faceAway;
@@ -343,12 +343,12 @@ namespace PelbeTo
             {
                 // ~0.25 s thud: a 65 Hz tone plus noise with a fast attack and decay.
                 var s = new float[5512];
-                var rngC = new System.Random(101);
+                var rng = new System.Random(101);
                 for (int i = 0; i < s.Length; i++)
                 {
                     float t = i / 22050f;
                     s[i] = (0.48f * Mathf.Sin(2 * Mathf.PI * 65f * t)
-                          + 0.3f * (float)(rngC.NextDouble() * 2 - 1))
+                          + 0.3f * (float)(rng.NextDouble() * 2 - 1))
                          * Mathf.Exp(-t * 23f) * Mathf.Min(1f, t * 400f);
                 }
                 tripThud = AudioClip.Create("Fenrolio trip thud", s.Length, 1, 22050, false);
@@ -358,7 +358,7 @@ namespace PelbeTo
                 var source = gameObject.AddComponent<AudioSource>();
                 source.playOnAwake = false;
                 source.spatialBlend = 1f; source.minDistance = 1.5f; source.maxDistance = 8f;
-                source.rolloffMode = AudioRolloffMode.Linear; source.volume = .7f*Pose.Volume;
+                source.rolloffMode = AudioRolloffMode.Linear; source.volume = .7f*Driver.Volume;
                 source.PlayOneShot(tripThud);
                 if (FaceplantVoice) source.PlayOneShot(FaceplantVoice);
             }

@@ -167,10 +167,10 @@ namespace PelbeTo
             Quaternion desiredFoot = Quaternion.Inverse(danceBody.rotation) * transform.rotation * l.RestFootRotation;
             l.Ankle.localRotation = Quaternion.Inverse(lr) * desiredFoot;
         }
-        private void ApplyFootwork(int kind, float beat, float w)
+        private void ApplyFootwork(int kind, float phase, float w)
         {
             if (!legsReady) return;
-            float s = Mathf.Sin(beat), h = Mathf.Sin(beat * .5f), r, lf, rl, ll, spread = .02f;
+            float s = Mathf.Sin(phase), h = Mathf.Sin(phase * .5f), r, lf, rl, ll, spread = .02f;
             r = lf = rl = ll = 0;
             switch (kind) {
                 // Stride is mirrored between the legs, and each lift uses only one half of the
@@ -209,8 +209,8 @@ namespace PelbeTo
             // the rest, so body plus head equals the pattern yaw.
             float turn = yaw * (legsReady ? .48f : .27f);
             float pitchRotation = legsReady ? pitch * .12f : 0;
-            float bodyPitch = legsReady ? Mathf.Sin(t * .75f) * .009f : 0;
-            OffsetPose(danceBody, new Vector3(pitchRotation, turn, -yaw * .045f), new Vector3(bodyPitch, legsReady ? -.018f : 0, 0), blend);
+            float sway = legsReady ? Mathf.Sin(t * .75f) * .009f : 0;
+            OffsetPose(danceBody, new Vector3(pitchRotation, turn, -yaw * .045f), new Vector3(sway, legsReady ? -.018f : 0, 0), blend);
             OffsetPose(danceHead, new Vector3(pitch - pitchRotation, yaw - turn, Mathf.Sin(t * .85f) * 1.5f), Vector3.zero, headBlend);
             // Weight remains under a soft start/stop instead of a permanent pose.
             OffsetPose(upperR, new Vector3(1.6f, 0, 1.3f), Vector3.zero, blend);
@@ -263,12 +263,12 @@ namespace PelbeTo
             if (legsReady) { PoseLeg(legR, 1, 0, 0, 0, 1); PoseLeg(legL, -1, 0, 0, 0, 1); }
         }
 
-        private void DanceArm(Transform upper, Transform lower, float beat, float weight)
+        private void DanceArm(Transform upper, Transform lower, float phase, float weight)
         {
             if (!upper || !lower) return;
-            float side = upper.localPosition.x >= 0f ? 1f : -1f, s = Mathf.Sin(beat);
+            float side = upper.localPosition.x >= 0f ? 1f : -1f, s = Mathf.Sin(phase);
             OffsetPose(upper, new Vector3(-24 - 20 * s, 14 * s * side, side * (37 + 25 * s)), Vector3.zero, weight);
-            OffsetPose(lower, new Vector3(-45 - 20 * Mathf.Cos(beat), 0, side * (12 + 17 * s)), Vector3.zero, weight);
+            OffsetPose(lower, new Vector3(-45 - 20 * Mathf.Cos(phase), 0, side * (12 + 17 * s)), Vector3.zero, weight);
         }
 
         private float Side(Transform t) { return t && t.localPosition.x >= 0 ? 1 : -1; }
@@ -1100,34 +1100,34 @@ namespace PelbeTo
         }
         private static readonly float[] ConcertPhraseStarts = { 0, 5.88f, 10.92f, 15.12f, 20.80f, 25.70f, 30.80f, 36.20f, 41.80f, 47, 52, 57.4f };
         private static readonly int[] ConcertPhraseKinds = { 0, 1, 2, 3, 4, 0, 3, 2, 1, 5, 3, 2 };
-        private static ConcertPose ConcertMove(int kind, float beat, float s, float b, float side)
+        private static ConcertPose ConcertMove(int kind, float phase, float s, float energy, float side)
         {
-            ConcertPose p = new ConcertPose { Right = 88, Left = 88, ER = -6, EL = -6, Turn = side * 28, Depth = .16f + .08f * b, Spread = .17f };
+            ConcertPose p = new ConcertPose { Right = 88, Left = 88, ER = -6, EL = -6, Turn = side * 28, Depth = .16f + .08f * energy, Spread = .17f };
             switch (kind) {
-                case 0: { float alt = .5f + .5f * Mathf.Sin(beat * .25f); p.Right = Mathf.Lerp(20, 95, alt); p.Left = Mathf.Lerp(95, 20, alt); p.Turn = 38 * side; p.Depth = .035f + .035f * b; p.Spread = .06f; break; }
-                case 1: p.Right = p.Left = 65 + 25 * s; p.PR = p.PL = -45 + 40 * s; p.ER = p.EL = -22 - 35 * b; p.Turn = 8 * side; p.Depth = .06f + .045f * b; break;
-                case 2: p.Right = 155 + 8 * side; p.Left = 155 - 8 * side; p.PR = p.PL = -12; p.ER = p.EL = -12 - 8 * b; p.Depth = .14f + .1f * b; p.Turn = 10 * side; break;
-                case 3: { float alt = .5f + .5f * Mathf.Sin(beat * .5f); p.Right = Mathf.Lerp(38, 90, alt); p.Left = Mathf.Lerp(90, 38, alt); p.PR = Mathf.Lerp(-65, 0, alt); p.PL = Mathf.Lerp(0, -65, alt); p.ER = Mathf.Lerp(-100, -8, alt); p.EL = Mathf.Lerp(-8, -100, alt); p.Turn = 32 * side; p.Depth = .08f + .06f * b; break; }
-                case 4: p.Right = 55 + 20 * side; p.Left = 55 - 20 * side; p.PR = -18 + 18 * s; p.PL = -18 - 18 * s; p.ER = -48 - 12 * b; p.EL = -48 - 12 * (1 - b); p.Turn = 20 * side; p.Depth = .055f + .03f * b; p.Spread = .11f; break;
-                case 5: { float alt = .5f + .5f * side; p.Right = Mathf.Lerp(65, 145, alt); p.Left = Mathf.Lerp(145, 65, alt); p.PR = -20 - 20 * s; p.PL = -20 + 20 * s; p.ER = -25 - 25 * b; p.EL = -25 - 25 * (1 - b); p.Turn = 24 * side; p.Depth = .09f + .08f * b; break; }
+                case 0: { float alt = .5f + .5f * Mathf.Sin(phase * .25f); p.Right = Mathf.Lerp(20, 95, alt); p.Left = Mathf.Lerp(95, 20, alt); p.Turn = 38 * side; p.Depth = .035f + .035f * energy; p.Spread = .06f; break; }
+                case 1: p.Right = p.Left = 65 + 25 * s; p.PR = p.PL = -45 + 40 * s; p.ER = p.EL = -22 - 35 * energy; p.Turn = 8 * side; p.Depth = .06f + .045f * energy; break;
+                case 2: p.Right = 155 + 8 * side; p.Left = 155 - 8 * side; p.PR = p.PL = -12; p.ER = p.EL = -12 - 8 * energy; p.Depth = .14f + .1f * energy; p.Turn = 10 * side; break;
+                case 3: { float alt = .5f + .5f * Mathf.Sin(phase * .5f); p.Right = Mathf.Lerp(38, 90, alt); p.Left = Mathf.Lerp(90, 38, alt); p.PR = Mathf.Lerp(-65, 0, alt); p.PL = Mathf.Lerp(0, -65, alt); p.ER = Mathf.Lerp(-100, -8, alt); p.EL = Mathf.Lerp(-8, -100, alt); p.Turn = 32 * side; p.Depth = .08f + .06f * energy; break; }
+                case 4: p.Right = 55 + 20 * side; p.Left = 55 - 20 * side; p.PR = -18 + 18 * s; p.PL = -18 - 18 * s; p.ER = -48 - 12 * energy; p.EL = -48 - 12 * (1 - energy); p.Turn = 20 * side; p.Depth = .055f + .03f * energy; p.Spread = .11f; break;
+                case 5: { float alt = .5f + .5f * side; p.Right = Mathf.Lerp(65, 145, alt); p.Left = Mathf.Lerp(145, 65, alt); p.PR = -20 - 20 * s; p.PL = -20 + 20 * s; p.ER = -25 - 25 * energy; p.EL = -25 - 25 * (1 - energy); p.Turn = 24 * side; p.Depth = .09f + .08f * energy; break; }
             }
             return p;
         }
 
         // The compact routine continuously morphs through the full dance catalog;
         // its final choreography is held until confetti so the handoff is deliberate.
-        private static ConcertPose ContinuousConcertPose(float t, float beat, float s, float b, float side)
+        private static ConcertPose ContinuousConcertPose(float t, float phase, float s, float energy, float side)
         {
             // Each boundary crossfades between neighbouring phrases over 1.2 s centred on it.
             // Example: t = 5.5 against the 5.88 boundary gives x = .18 before smoothing.
             for (int i = 1; i < ConcertPhraseStarts.Length; i++) {
                 float boundary = ConcertPhraseStarts[i];
-                if (t < boundary - .6f) return ConcertMove(ConcertPhraseKinds[i - 1], beat, s, b, side);
-                if (t <= boundary + .6f) return ConcertPose.Blend(ConcertMove(ConcertPhraseKinds[i - 1], beat, s, b, side),
-                    ConcertMove(ConcertPhraseKinds[i], beat, s, b, side), Mathf.SmoothStep(0, 1, Mathf.Clamp01((t - boundary + .6f) / 1.2f)));
+                if (t < boundary - .6f) return ConcertMove(ConcertPhraseKinds[i - 1], phase, s, energy, side);
+                if (t <= boundary + .6f) return ConcertPose.Blend(ConcertMove(ConcertPhraseKinds[i - 1], phase, s, energy, side),
+                    ConcertMove(ConcertPhraseKinds[i], phase, s, energy, side), Mathf.SmoothStep(0, 1, Mathf.Clamp01((t - boundary + .6f) / 1.2f)));
             }
             // Past the last boundary the final phrase holds.
-            return ConcertMove(ConcertPhraseKinds[ConcertPhraseKinds.Length - 1], beat, s, b, side);
+            return ConcertMove(ConcertPhraseKinds[ConcertPhraseKinds.Length - 1], phase, s, energy, side);
         }
         // The track is the master clock for the maximum routine; the light-only
         // routine keeps a fixed 1.6 Hz cadence.

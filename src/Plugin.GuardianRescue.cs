@@ -32,7 +32,7 @@ namespace PelbeTo
             string state = guardianStateField == null ? "" : Convert.ToString(guardianStateField.GetValue(enemy));
             if (state == "Spawn" || state == "Despawn") return;
             bool aggroed; guardianChases.TryGetValue(enemy, out aggroed);
-            string targetSource; bool pursuing = GuardianChasing(enemy, out targetSource);
+            string chaseDetail; bool pursuing = GuardianChasing(enemy, out chaseDetail);
             if (!pursuing)
             {
                 // A chase only ends after 8 s with no pursuit. Brief losses of the target do not
@@ -51,11 +51,11 @@ namespace PelbeTo
             guardianChases[enemy] = true;
             int effective = EffectiveGuardianChance, roll = guardianRandom.Next(100);
             if (roll >= effective) return;
-            string targetResult = "none";
+            string targetSource = "none";
             Component target=null;
             // A failed target lookup is logged but does not cancel the rescue. The rescue
             // continues with no victim transform.
-            try { target=GuardianTarget(enemy,out targetResult); if(!target){target=NearestGuardianPlayer(enemy);targetResult=target?"nearest-attribution-only":"targetless-aggro";} }
+            try { target=GuardianTarget(enemy,out targetSource); if(!target){target=NearestGuardianPlayer(enemy);targetSource=target?"nearest-attribution-only":"targetless-aggro";} }
             catch(Exception e) { Logger.LogWarning("Fenrolio guardian attribution skipped: "+e.Message); }
             Transform victimTransform=target?target.transform:null;
             Vector3? ground=GuardianGround(enemy.transform.position,enemy.transform,victimTransform);
@@ -87,7 +87,7 @@ namespace PelbeTo
             if(!guardianActor){ guardianVictim=null; return; }
             guardianLast=epoch;
             if(Networked) PhotonNetwork.RaiseEvent(GuardianEvent,data,new RaiseEventOptions{Receivers=ReceiverGroup.Others},SendOptions.SendReliable);
-            Logger.LogInfo("Fenrolio guardian rescue queued for "+enemy.name+"; view="+enemyViewId+"; targetSource="+targetResult);
+            Logger.LogInfo("Fenrolio guardian rescue queued for "+enemy.name+"; view="+enemyViewId+"; targetSource="+targetSource);
         }
         private bool TryStaticGround(Vector3 origin,float distance,float minNormal,Transform enemy,Transform player,out RaycastHit result,bool allowKinematic=false)
         {
@@ -155,15 +155,15 @@ namespace PelbeTo
                 go.transform.localScale=Vector3.one*NpcScale;
                 // Colliders stay off so the actor does not collide with players, enemies or props.
                 foreach(Collider c in go.GetComponentsInChildren<Collider>(true)) c.enabled=false;
-                NPCDriver pose=go.AddComponent<NPCDriver>(); pose.Volume=VoiceGain;
-pose.Initialize(dialogue,new State{Visit=guardianVisit,Epoch=(double)data[4],Scale=NpcScale,Dance=true,Wave=false});
-                pose.SetGuardian((int)data[8],(float)data[9],(float)data[10],(float)data[11]);
+                NPCDriver guardianDriver=go.AddComponent<NPCDriver>(); guardianDriver.Volume=VoiceGain;
+guardianDriver.Initialize(dialogue,new State{Visit=guardianVisit,Epoch=(double)data[4],Scale=NpcScale,Dance=true,Wave=false});
+                guardianDriver.SetGuardian((int)data[8],(float)data[9],(float)data[10],(float)data[11]);
                 guardianActor=go.AddComponent<GuardianActor>();
-                guardianActor.Initialize((double)data[4],d,f,follow,pose,GuardianGround,(float)data[9],(float)data[10],(float)data[11]);
+                guardianActor.Initialize((double)data[4],d,f,follow,guardianDriver,GuardianGround,(float)data[9],(float)data[10],(float)data[11]);
                 guardianActor.ParticleQuality=ParticleScale;
                 PhotonView victimView=(int)data[12]>0?PhotonView.Find((int)data[12]):null;
-                pose.AppreciationTarget=victimView?victimView.transform:null;
-                if(!Networked&&!pose.AppreciationTarget) pose.AppreciationTarget=NearestFestivalPlayer(d);
+                guardianDriver.AppreciationTarget=victimView?victimView.transform:null;
+                if(!Networked&&!guardianDriver.AppreciationTarget) guardianDriver.AppreciationTarget=NearestFestivalPlayer(d);
                 guardianActor.FaceplantVoice=dialogue[11]; guardianActor.RescuedViewId=(int)data[12];
                 // The id is recorded only after a successful spawn, so a failed spawn does not
                 // block a retry of the same event.
@@ -198,7 +198,7 @@ pose.Initialize(dialogue,new State{Visit=guardianVisit,Epoch=(double)data[4],Sca
                 foreach (UnityEngine.Object value in FindObjectsOfType(guardianEnemyType)) { Component c = value as Component; if (!c) continue; try { ObserveGuardianChase(c); } catch(Exception e) { if(!guardianWarned){guardianWarned=true;Logger.LogWarning("Fenrolio guardian aggro scan: "+e);} } }
             }
             if(!guardianActor){ guardianVictim=null; return; }
-            guardianActor.Pose.Volume=VoiceGain;
+            guardianActor.Driver.Volume=VoiceGain;
             // Only the host applies damage. Other clients just play the visuals.
             if(!Host){ guardianVictim=null; return; }
             // guardianStruck makes the landing hit happen once per rescue.

@@ -326,14 +326,14 @@ namespace PelbeTo {
       // disabled ones stay cached and are skipped below.
       if (!guardianProbes.TryGetValue(enemy, out probes)) {
         probes = new List<GuardianStateProbe>();
-        Component work = enemy;
+        Component searchRoot = enemy;
         // Search the whole EnemyParent only while this enemy is its single Enemy.
         if (guardianParentType != null) { Component owner = enemy.GetComponentInParent(guardianParentType);
           if (owner) { Component[] enemies = owner.GetComponentsInChildren(guardianEnemyType, true);
             // Sibling enemies under a shared EnemyParent would otherwise have their controllers
             // credited to this enemy.
-            if (enemies.Length == 1 && enemies[0] == enemy) work = owner; } }
-        foreach (MonoBehaviour behaviour in work.GetComponentsInChildren<MonoBehaviour>(true)) {
+            if (enemies.Length == 1 && enemies[0] == enemy) searchRoot = owner; } }
+        foreach (MonoBehaviour behaviour in searchRoot.GetComponentsInChildren<MonoBehaviour>(true)) {
           if (!behaviour || behaviour == enemy || !behaviour.GetType().Name.StartsWith("Enemy", StringComparison.Ordinal)) continue;
           Component owner = behaviour.GetComponentInParent(guardianEnemyType);
           // Skips behaviours that belong to a different Enemy.
@@ -347,7 +347,7 @@ namespace PelbeTo {
         }
         guardianProbes[enemy] = probes;
       }
-      bool controllerPursuit = false, loomIndependent = false, independentPursuit = false, visionHunter = false;
+      bool controllerPursuit = false, independentSpecies = false, independentPursuit = false, visionHunter = false;
       foreach (GuardianStateProbe probe in probes) {
         // Disabled controllers report stale states, so they are ignored.
         if (!probe.Controller || !probe.Controller.gameObject.activeInHierarchy) continue;
@@ -357,10 +357,10 @@ namespace PelbeTo {
         detail += (detail.Length == 0 ? "" : ";") + type + ":" + state;
         // A weak pursuit state counts only with a target not taken from plain vision.
         if (chase && WeakGuardianState(type, state)) {
-          Component owner = GuardianTarget(enemy, out string visionSource);
+          Component targetPlayer = GuardianTarget(enemy, out string targetSource);
           // These strings must match the sources of a fresh plain-vision threat and of the vision
           // fallback in GuardianTarget, or weak states would also accept plain-vision targets.
-          chase = owner && visionSource != "native-vision" && visionSource != "EnemyVision.onVisionTriggeredPlayer";
+          chase = targetPlayer && targetSource != "native-vision" && targetSource != "EnemyVision.onVisionTriggeredPlayer";
         }
         // An approaching EnemyShadow counts as pursuit while the enemy itself is
         // active and a reachable player is in view.
@@ -374,11 +374,11 @@ namespace PelbeTo {
           }
         }
         // If any of these types is present, its own pursuit alone decides the result at the
-        // loomIndependent check. Pursuit from other controllers and the vision-hunter fallback are
+        // independentSpecies check. Pursuit from other controllers and the vision-hunter fallback are
         // then never reached.
         if (type == "EnemyElsa" || type == "EnemyDuck" || type == "EnemyThinMan" ||
             type == "EnemyBirthdayBoy" || type == "EnemyHeartHugger") {
-          loomIndependent = true; independentPursuit |= chase;
+          independentSpecies = true; independentPursuit |= chase;
         } else controllerPursuit |= chase;
         visionHunter |= GuardianVisionHunters.Contains(type);
       }
@@ -392,12 +392,12 @@ namespace PelbeTo {
         detail += ";native-chase-target";
         return true;
       }
-      if (loomIndependent) return independentPursuit;
+      if (independentSpecies) return independentPursuit;
       if (controllerPursuit) return true;
-      string pre = guardianStateField == null ? "" : Convert.ToString(guardianStateField.GetValue(enemy));
+      string enemyState = guardianStateField == null ? "" : Convert.ToString(guardianStateField.GetValue(enemy));
       // Fresh vision alone never counts for an enemy that is dormant, spawning, despawning or
       // stunned.
-      if (pre == "None" || pre == "Spawn" || pre == "Despawn" || pre == "Stunned") return false;
+      if (enemyState == "None" || enemyState == "Spawn" || enemyState == "Despawn" || enemyState == "Stunned") return false;
       if (nativeTarget && visionHunter && (target.Source == "native-species-vision" ||
           target.Source == "native-vision")) {
         detail += ";" + target.Source;

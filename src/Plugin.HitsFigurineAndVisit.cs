@@ -301,8 +301,8 @@ namespace PelbeTo
                 custom.SetActive(true);
                 // Give the figurine a fixed value of 5000 through a cloned value preset.
                 Component valuable = custom.GetComponent(valuableType);
-                FieldInfo value = AccessTools.Field(valuableType, "valuePreset");
-                UnityEngine.Object preset = value == null ? null : value.GetValue(valuable) as UnityEngine.Object;
+                FieldInfo presetField = AccessTools.Field(valuableType, "valuePreset");
+                UnityEngine.Object preset = presetField == null ? null : presetField.GetValue(valuable) as UnityEngine.Object;
                 if (!preset)
                     throw new InvalidOperationException("Native valuable value preset missing.");
                 // Cloned so the shared vanilla preset, and every other trophy using it, keeps its
@@ -315,7 +315,7 @@ namespace PelbeTo
                 // Converts 5000 to whatever numeric type the field uses.
                 vmin.SetValue(figurineValuePreset, Convert.ChangeType(5000, vmin.FieldType, CI));
                 vmax.SetValue(figurineValuePreset, Convert.ChangeType(5000, vmax.FieldType, CI));
-                value.SetValue(valuable, figurineValuePreset);
+                presetField.SetValue(valuable, figurineValuePreset);
                 FieldInfo directValue = AccessTools.Field(valuableType, "dollarValueOverride");
                 if (directValue != null) directValue.SetValue(valuable, Convert.ChangeType(5000, directValue.FieldType, CI));
 
@@ -350,7 +350,7 @@ namespace PelbeTo
                     throw new InvalidOperationException("No usable trophy collider bounds.");
 
                 // The trophy's own renderers, hidden once the statuette is in place.
-                Renderer[] palette = custom.GetComponentsInChildren<Renderer>(true);
+                Renderer[] trophyRenderers = custom.GetComponentsInChildren<Renderer>(true);
 
                 // Statuette: a still copy of the NPC model without animation, audio or colliders.
                 GameObject model = UnityEngine.Object.Instantiate(prefab, custom.transform, false);
@@ -388,7 +388,7 @@ namespace PelbeTo
                 // worldPositionStays keeps the fitted placement while the statuette moves under
                 // the trophy's "Object" child, so it follows that transform.
                 if (root) model.transform.SetParent(root, true);
-                foreach (Renderer renderer in palette)
+                foreach (Renderer renderer in trophyRenderers)
                     if (renderer is MeshRenderer || renderer is SkinnedMeshRenderer) renderer.enabled = false;
 
                 custom.AddComponent<FigurineDamageVoice>();
@@ -530,7 +530,7 @@ namespace PelbeTo
         /// Destroy is deferred until the end of the frame, so the NPC is deactivated first to
         /// remove it from play immediately.
         /// </summary>
-        void ClearNpc() { ResetGroupDance(); if (npc) { npc.SetActive(false); Destroy(npc); } npc = null; driver = null; tag = null; nameText = null; applied = null; localWaves = null; armedExtraction = null; armedUntil = 0f; lastExtractionAt = float.NegativeInfinity; }
+        void ClearNpc() { ResetGroupDance(); if (npc) { npc.SetActive(false); Destroy(npc); } npc = null; driver = null; nameplate = null; nameText = null; applied = null; localWaves = null; armedExtraction = null; armedUntil = 0f; lastExtractionAt = float.NegativeInfinity; }
         /// <summary>
         /// Readiness is delayed by 2 s after the reset.
         /// </summary>

@@ -292,25 +292,25 @@ namespace PelbeTo {
         void LateUpdate() {
             if (!npc || !driver) return;
             // Creation is retried every 2 s until a font is found.
-            if (!tag && Time.unscaledTime >= nextFont) {
+            if (!nameplate && Time.unscaledTime >= nextFont) {
                 nextFont = Time.unscaledTime + 2f; TMP_FontAsset font = FindGameFont();
                 if (font) {
-                    tag = new GameObject("Fenrolio Nameplate");
-                    tag.transform.SetParent(npc.transform, false);
-                    tag.transform.localPosition = new Vector3(0,1.28f,0);
-                    tag.transform.localScale = Vector3.one*.12f;
-                    nameText = tag.AddComponent<TextMeshPro>();
+                    nameplate = new GameObject("Fenrolio Nameplate");
+                    nameplate.transform.SetParent(npc.transform, false);
+                    nameplate.transform.localPosition = new Vector3(0,1.28f,0);
+                    nameplate.transform.localScale = Vector3.one*.12f;
+                    nameText = nameplate.AddComponent<TextMeshPro>();
                     nameText.font=font; nameText.text="Fenrolio"; nameText.fontSize=3.1f;
                     nameText.alignment=TextAlignmentOptions.Center; nameText.color=Color.white;
                     nameText.outlineColor=Color.black; nameText.outlineWidth=.16f; nameText.enableWordWrapping=false;
                     nameText.rectTransform.sizeDelta=new Vector2(14,3); nameText.ForceMeshUpdate(true,true);
                     // Sizes the text so its width is 0.68 local units. A measured width of 4 gives
                     // a scale of 0.17.
-                    float w=nameText.textBounds.size.x; if(w>.001f) tag.transform.localScale=Vector3.one*(.68f/w);
-                    tag.SetActive(false); Logger.LogInfo("Nameplate uses game font: "+font.name);
+                    float w=nameText.textBounds.size.x; if(w>.001f) nameplate.transform.localScale=Vector3.one*(.68f/w);
+                    nameplate.SetActive(false); Logger.LogInfo("Nameplate uses game font: "+font.name);
                 }
             }
-            if (!tag) return; Camera cam = PlayerCamera(); bool visible = false;
+            if (!nameplate) return; Camera cam = PlayerCamera(); bool visible = false;
             if (names.Value && cam) {
                 Vector3 target = npc.transform.position + Vector3.up * 1.28f*npc.transform.localScale.y;
                 Vector3 delta = target - cam.transform.position;
@@ -322,9 +322,9 @@ namespace PelbeTo {
                     // colliders still counts as visible.
                     RaycastHit blocker; visible=!Physics.Raycast(cam.transform.position,delta.normalized,out blocker,Mathf.Max(0,delta.magnitude-.1f),~0,QueryTriggerInteraction.Ignore)||(blocker.collider&&blocker.collider.transform.IsChildOf(npc.transform));
                 }
-                if(visible) tag.transform.rotation=Quaternion.LookRotation(cam.transform.forward,cam.transform.up);
+                if(visible) nameplate.transform.rotation=Quaternion.LookRotation(cam.transform.forward,cam.transform.up);
             }
-            if(tag.activeSelf!=visible) tag.SetActive(visible);
+            if(nameplate.activeSelf!=visible) nameplate.SetActive(visible);
         }
         void OnDestroy() {
             DestroyGratitude(); DestroyGuardian();

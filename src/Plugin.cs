@@ -73,7 +73,7 @@ namespace PelbeTo
         bool extractionWarning;
         float nextHitRequest;
         AssetBundle bundle;
-        GameObject prefab, shopPrefab, npc, tag;
+        GameObject prefab, shopPrefab, npc, nameplate;
         AudioClip clip;
         AudioClip[] dialogue;
         NPCDriver driver;

@@ -33,8 +33,8 @@ public sealed class State
         // Exactly ten fields are required, so one extra or missing separator rejects the whole
         // record.
         if(p.Length!=10)return false;
-        int vst;float x,y,z,yaw,scale,interval;double epoch;
-        if(!int.TryParse(p[0],NumberStyles.Integer,CI,out vst)||
+        int visit;float x,y,z,yaw,scale,interval;double epoch;
+        if(!int.TryParse(p[0],NumberStyles.Integer,CI,out visit)||
            !float.TryParse(p[1],NumberStyles.Float,CI,out x)||
            !float.TryParse(p[2],NumberStyles.Float,CI,out y)||
            !float.TryParse(p[3],NumberStyles.Float,CI,out z)||
@@ -48,7 +48,7 @@ public sealed class State
         // Scale must lie within 0.5–1.5 and Interval within 10–120, both inclusive.
         if(double.IsNaN(epoch)||double.IsInfinity(epoch)||scale<.5f||scale>1.5f||interval<10||interval>120)return false;
         // Any flag text other than "1" reads as false.
-        state=new State{Visit=vst,Position=new UnityEngine.Vector3(x,y,z),Yaw=yaw,Scale=scale,Epoch=epoch,Interval=interval,Wave=p[8]=="1",Dance=p[9]=="1"};
+        state=new State{Visit=visit,Position=new UnityEngine.Vector3(x,y,z),Yaw=yaw,Scale=scale,Epoch=epoch,Interval=interval,Wave=p[8]=="1",Dance=p[9]=="1"};
         return true;
     }
 }
