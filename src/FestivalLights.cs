@@ -466,9 +466,8 @@ namespace PelbeTo
                 // ambient light and surfaces ease down. The room stays dimmed through the finale
                 // until teardown.
                 float fadeIn = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(t / 1.2f));
-                float roomDim = fadeIn;
-                DimRoom(roomDim);
-                DimSurfaces(roomDim);
+                DimRoom(fadeIn);
+                DimSurfaces(fadeIn);
                 // The finale path returns here, so lamp rescans stop after 63 s.
                 if (t >= ConcertDuration) { FinaleLights(t); return; }
                 // nextScan starts at 0, so the first frame rescans too. Lamps switched on later

@@ -238,7 +238,7 @@ namespace PelbeTo
                     velocity = new Vector3(Mathf.Cos(a) * outward, sparks ? 2f + (float)rng.NextDouble() * 6f : 0.5f + (float)rng.NextDouble() * 2f, Mathf.Sin(a) * outward),
                     startLifetime = sparks ? 0.35f + (float)rng.NextDouble() * 0.6f : 1f + (float)rng.NextDouble() * 0.85f,
                     startSize = sparks ? 0.14f + (float)rng.NextDouble() * 0.28f : 0.7f + (float)rng.NextDouble() * 1.1f,
-                    startColor = (Color32)(sparks
+                    startColor = (sparks
                         ? new Color(1f, 0.38f + (float)rng.NextDouble() * 0.5f, 0.13f, 1f)
                         : new Color(0.66f, 0.55f, 0.43f, .58f)) };
                 system.Emit(emit, 1);

@@ -195,7 +195,7 @@ namespace PelbeTo
             // Idle looks yield to dances, waves and the first flinchLength seconds after a hit.
             if (dancing || clearance <= 0 || (hurt >= 0 && hurt < flinchLength)) return;
             // Idle looks run in 9.5 s slots, cycling through six yaw and pitch pairs.
-            double slotAge = elapsed % 9.5; int slot = (int)Math.Floor(elapsed / 9.5); float t = (float)slotAge;
+            int slot = (int)Math.Floor(elapsed / 9.5); float t = (float)(elapsed % 9.5);
             // The body eases in between 1.25 s and 3 s into a slot and out by 8 s, scaled down
             // near waves. Example: at 2.125 s the ramp is .5 before smoothing.
             float blend = Mathf.SmoothStep(0, 1, Mathf.Clamp01(Mathf.Min((t - 1.25f) / 1.75f, (8 - t) / 1.8f))) * clearance;
@@ -542,7 +542,7 @@ namespace PelbeTo
                     }
                     // danceOrder is shuffled once per visit, so every five consecutive cycles show
                     // each dance kind once.
-                    int line = cachedDanceLine; return Cue(ShopActivity.Dance, age, (float)DanceDuration, line, "dance:" + cycle, danceOrder[(int)(cycle % danceOrder.Length)]);
+                    return Cue(ShopActivity.Dance, age, (float)DanceDuration, cachedDanceLine, "dance:" + cycle, danceOrder[(int)(cycle % danceOrder.Length)]);
                 }
             }
             return Cue(ShopActivity.Idle, 0, 0);

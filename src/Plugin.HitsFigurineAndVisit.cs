@@ -358,8 +358,8 @@ namespace PelbeTo
                 model.transform.localPosition = Vector3.zero;
                 model.transform.localRotation = Quaternion.identity;
                 model.transform.localScale = Vector3.one;
-                foreach (Animator animator in model.GetComponentsInChildren<Animator>(true)) ((Behaviour)animator).enabled = false;
-                foreach (AudioSource source in model.GetComponentsInChildren<AudioSource>(true)) { source.playOnAwake = false; ((Behaviour)source).enabled = false; }
+                foreach (Animator animator in model.GetComponentsInChildren<Animator>(true)) animator.enabled = false;
+                foreach (AudioSource source in model.GetComponentsInChildren<AudioSource>(true)) { source.playOnAwake = false; source.enabled = false; }
                 foreach (Collider collider in model.GetComponentsInChildren<Collider>(true)) collider.enabled = false;
 
                 // Fit the model's mesh bounds into 95% of the collider bounds and align centres.

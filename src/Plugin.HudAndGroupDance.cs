@@ -129,7 +129,7 @@ GratitudeSetText(gratitudePanelNext,chance>=30?"MAXIMUM GRATITUDE":"NEXT PERK IN
 if(note){Canvas canvas=gratitudeCanvas.GetComponent<Canvas>();float scale=canvas.scaleFactor;if(scale<=0)scale=1;
     // Shrinks the 780-unit banner so it keeps 24 units of margin on each side, never above 1.45.
     // For example, a width of 1000 canvas units gives (1000-48)/780 ≈ 1.22.
-    float maxWidth=Mathf.Max(.1f,(Screen.width/scale-48)/780);gratitudeNoticeRoot.transform.localScale=Vector3.one*Mathf.Min(1.45f,maxWidth);
+    gratitudeNoticeRoot.transform.localScale=Vector3.one*Mathf.Min(1.45f,Mathf.Max(.1f,(Screen.width/scale-48)/780));
     float age=Mathf.Max(0,Time.unscaledTime-gratitudeNoticeStart);
     GratitudeSetText(gratitudeNoticeTitle,"SHOPKEEPER'S GRATITUDE");
     GratitudeSetText(gratitudeNoticeSub,gratitudeNoticePercent==30?"MAXIMUM GRATITUDE":(gratitudeNoticeUnlock?"UNLOCKED":"PERK UPGRADED"));
@@ -179,7 +179,7 @@ void TickGroupDance(){
         if(Networked){string prefix=applied+"#";object raw;double remote;
             // Only accepts a finite start time tagged with the current applied value, and only
             // when Elapsed from Clock lies within [-2, 60).
-            if(((RoomInfo)PhotonNetwork.CurrentRoom).CustomProperties.TryGetValue(GroupKey,out raw)&&raw is string text&&text.StartsWith(prefix,StringComparison.Ordinal)&&double.TryParse(text.Substring(prefix.Length),NumberStyles.Float,CI,out remote)&&!double.IsNaN(remote)&&!double.IsInfinity(remote)&&Elapsed(Clock,remote)>=-2&&Elapsed(Clock,remote)<60)
+            if(PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(GroupKey,out raw)&&raw is string text&&text.StartsWith(prefix,StringComparison.Ordinal)&&double.TryParse(text.Substring(prefix.Length),NumberStyles.Float,CI,out remote)&&!double.IsNaN(remote)&&!double.IsInfinity(remote)&&Elapsed(Clock,remote)>=-2&&Elapsed(Clock,remote)<60)
                 if(double.IsNaN(groupAt)||Elapsed(remote,groupAt)>0)groupAt=remote;
         }
         driver.GroupDanceAt=groupAt;

@@ -23,8 +23,8 @@ namespace PelbeTo {
                 nextValuableScan = Time.unscaledTime + 1f;
                 TryRegisterValuable();
             }
-            object room = Networked ? (object)PhotonNetwork.CurrentRoom : null; bool host = Host;
-            Scene activeScene = SceneManager.GetActiveScene(); int sceneHandle = (int)activeScene.handle;
+            object room = Networked ? PhotonNetwork.CurrentRoom : null; bool host = Host;
+            int sceneHandle = SceneManager.GetActiveScene().handle;
             if ((!ReferenceEquals(room, lastRoom) || sceneHandle != localShopScene)) {
                 // localVisit is set to int.MinValue so it can never equal Visit(), and the next
                 // scan treats the anchor as changed. nextScan = 0 makes that scan run at once.
@@ -403,8 +403,8 @@ namespace PelbeTo {
             if (roomChanged) guardianLast = double.NaN;
         }
         void SyncGuardianContext() {
-            object room = Networked ? (object)PhotonNetwork.CurrentRoom : null;
-            int scene = (int)SceneManager.GetActiveScene().handle, visit = Visit();
+            object room = Networked ? PhotonNetwork.CurrentRoom : null;
+            int scene = SceneManager.GetActiveScene().handle, visit = Visit();
             if (!ReferenceEquals(room, guardianRoom) || scene != guardianScene || visit != guardianVisit) {
                 ResetGuardian(!ReferenceEquals(room, guardianRoom));
                 guardianRoom = room; guardianScene = scene; guardianVisit = visit;
