@@ -103,9 +103,9 @@ namespace Fenrolio.Tests
         public void StateRoundTripsAndParseRejectsEachBrokenRule()
         {
             using var session = new Session();
-            object s = NewState(session, 3, new Vector3(1.1f, -2.25f, 3.3333f), 271.5f, 1.03f, 4294966.123, 60, true);
-            Assert.True(Parse(session, Encode(s), out object back));
-            Assert.Equal(Encode(s), Encode(back));
+            object state = NewState(session, 3, new Vector3(1.1f, -2.25f, 3.3333f), 271.5f, 1.03f, 4294966.123, 60, true);
+            Assert.True(Parse(session, Encode(state), out object back));
+            Assert.Equal(Encode(state), Encode(back));
             Assert.True((bool)Session.Member(back, "Wave")); Assert.False((bool)Session.Member(back, "Dance"));
             string ok = "3|1|2|3|90|1|100|60|1|1";
             Assert.True(Parse(session, ok, out _));

@@ -110,7 +110,7 @@ namespace BepInEx.Configuration
         public Type SettingType { get; } public object DefaultValue { get; }
         protected ConfigEntryBase(ConfigFile file, ConfigDefinition d, Type type, object defaultValue, ConfigDescription desc) { ConfigFile = file; Definition = d; SettingType = type; DefaultValue = defaultValue; Description = desc; }
         public abstract object BoxedValue { get; set; }
-        public string GetSerializedValue() => Convert.ToString(BoxedValue, CultureInfo.InvariantCulture) is string s && BoxedValue is bool b ? (b ? "true" : "false") : Convert.ToString(BoxedValue, CultureInfo.InvariantCulture);
+        public string GetSerializedValue() => BoxedValue is bool b ? (b ? "true" : "false") : Convert.ToString(BoxedValue, CultureInfo.InvariantCulture);
         public void SetSerializedValue(string value)
         {
             try { BoxedValue = SettingType == typeof(bool) ? bool.Parse(value) : SettingType.IsEnum ? Enum.Parse(SettingType, value) : Convert.ChangeType(value, SettingType, CultureInfo.InvariantCulture); }

@@ -29,7 +29,6 @@ namespace UnityEngine
             return bundle;
         }
         static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
-        public string[] GetAllAssetNames() { var r = new List<string>(prefabs.Keys); r.AddRange(clips.Keys); return r.ToArray(); }
         public T LoadAsset<T>(string name) where T : Object => LoadAsset(name, typeof(T)) as T;
         public Object LoadAsset(string name, Type type)
         {

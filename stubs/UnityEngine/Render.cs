@@ -1,5 +1,5 @@
 // Stand-in for Unity's rendering types. Nothing is drawn: each stores what is set and returns it.
-// Mesh bounds and blend shapes, renderer bounds and the camera's lookup are computed, as jobs pass through them.
+// Mesh bounds and blend shapes, renderer bounds and the camera's lookup are computed.
 using System;
 using System.Collections.Generic;
 
@@ -226,7 +226,7 @@ namespace UnityEngine
             public MinMaxCurve startLifetime = 5, startSpeed = 5, startSize = 1, startRotation, gravityModifier; public MinMaxGradient startColor = Color.white;
             public ParticleSystemSimulationSpace simulationSpace; public int maxParticles = 1000;
         }
-        public sealed class EmissionModule { public bool enabled = true; public MinMaxCurve rateOverTime = 10, rateOverDistance; internal Burst[] bursts = new Burst[0]; public int burstCount => bursts.Length; public void SetBursts(Burst[] b) { bursts = (Burst[])b.Clone(); } public void SetBursts(Burst[] b, int count) { bursts = new Burst[count]; Array.Copy(b, bursts, count); } public Burst GetBurst(int i) => bursts[i]; }
+        public sealed class EmissionModule { public bool enabled = true; public MinMaxCurve rateOverTime = 10, rateOverDistance; internal Burst[] bursts = new Burst[0]; public void SetBursts(Burst[] b) { bursts = (Burst[])b.Clone(); } public void SetBursts(Burst[] b, int count) { bursts = new Burst[count]; Array.Copy(b, bursts, count); } }
         public sealed class ShapeModule { public bool enabled = true; public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone; public float angle = 25, radius = 1, arc = 360, radiusThickness = 1, randomDirectionAmount; public Vector3 scale = Vector3.one, position, rotation; }
         public sealed class NoiseModule { public bool enabled; public MinMaxCurve strength = 1, scrollSpeed; public float frequency = 0.5f; public int octaveCount = 1; public bool separateAxes; }
         public sealed class SizeOverLifetimeModule { public bool enabled; public MinMaxCurve size = 1; }
@@ -239,16 +239,15 @@ namespace UnityEngine
         public SizeOverLifetimeModule sizeOverLifetime { get; } = new SizeOverLifetimeModule();
         public ColorOverLifetimeModule colorOverLifetime { get; } = new ColorOverLifetimeModule();
         public RotationOverLifetimeModule rotationOverLifetime { get; } = new RotationOverLifetimeModule();
-        [NonSerialized] bool playing; [NonSerialized] float playedAt; [NonSerialized] int emitted;
-        public int particleCount => emitted;
+        [NonSerialized] bool playing; [NonSerialized] float playedAt;
         public bool isPlaying => playing && gameObject.activeInHierarchy && (main.loop || Time.time - playedAt < main.duration + Lifetime(main.startLifetime));
         static float Lifetime(MinMaxCurve c) => c.mode == ParticleSystemCurveMode.Curve ? c.curveMultiplier : c.constantMax;
         public void Play() => Play(true);
         public void Play(bool withChildren) { playing = true; playedAt = Time.time; if (withChildren) foreach (ParticleSystem p in GetComponentsInChildren<ParticleSystem>()) if (p != this) p.Play(false); }
         public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren, ParticleSystemStopBehavior behavior) { playing = false; if (behavior == ParticleSystemStopBehavior.StopEmittingAndClear) emitted = 0; }
-        public void Emit(int count) { emitted += count; }
-        public void Emit(EmitParams p, int count) { emitted += count; }
+        public void Stop(bool withChildren, ParticleSystemStopBehavior behavior) { playing = false; }
+        public void Emit(int count) { }
+        public void Emit(EmitParams p, int count) { }
         public void Simulate(float t) => Simulate(t, true, true);
         public void Simulate(float t, bool withChildren, bool restart) { playedAt = Time.time - t; }
         public void Simulate(float t, bool withChildren, bool restart, bool fixedTimeStep) => Simulate(t, withChildren, restart);

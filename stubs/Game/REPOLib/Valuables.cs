@@ -14,7 +14,6 @@ namespace REPOLib.Modules
 
     public static class Valuables
     {
-        static readonly List<PrefabRef> registered = new List<PrefabRef>();
         /// <summary>Every valuable prefab of the game's pools.</summary>
         public static IReadOnlyList<PrefabRef> AllValuables
         {
@@ -33,7 +32,7 @@ namespace REPOLib.Modules
             bool added = false;
             foreach (LevelValuables pool in LevelValuables.All) if (presets.Contains(pool.name)) { pool.valuables.Add(prefab); added = true; }
             if (!added) return null;
-            var result = new PrefabRef(prefab); registered.Add(result); return result;
+            return new PrefabRef(prefab);
         }
     }
 }
